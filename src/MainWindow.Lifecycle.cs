@@ -168,7 +168,14 @@ public partial class MainWindow
             await Task.Delay(TimeSpan.FromSeconds(5), cancellation);
             while (!cancellation.IsCancellationRequested)
             {
-                await CheckAndDownloadUpdateAsync(false, cancellation);
+                try
+                {
+                    await CheckAndDownloadUpdateAsync(false, cancellation);
+                }
+                catch (Exception exception) when (exception is HttpRequestException or InvalidDataException)
+                {
+                    // The failure already shows in the update status; the next round checks again.
+                }
                 await Task.Delay(TimeSpan.FromMinutes(15), cancellation);
             }
         }

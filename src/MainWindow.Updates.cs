@@ -190,7 +190,7 @@ public partial class MainWindow
             : failedProgress
                 ? ProgressAppearance.Error
                 : downloadIndeterminate || (_updateChecking && _updateDownload is null)
-                    ? ProgressAppearance.Running
+                    ? ProgressAppearance.Verifying
                     : ProgressAppearance.Running;
         // The bar animates while checking with no progress yet, or once all bytes arrived and
         // verification runs.

@@ -249,6 +249,13 @@ public partial class MainWindow : Window
 
         try
         {
+            // An interrupted add-on operation is recovered first, so the scan, the reviews and the
+            // snapshots see the recovered folders. A running install finishes its own journal.
+            var client = _clientDetection;
+            if (!_addonsInstalling && await Task.Run(() => _addonInstallService.RecoverPending(client), scan.Token) is { } recovery)
+            {
+                ProgramDialog.Show(this, recovery.Message, Loc.Translate("AddonsTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             // The collection is copied to an array so the loop does not depend on Addons staying
             // unchanged across the awaits.
             foreach (var addon in Addons.ToArray())

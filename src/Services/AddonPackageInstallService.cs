@@ -328,6 +328,15 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
     }
 
     /// <summary>
+    /// Recovers what an interrupted operation left before the add-ons are scanned. Nothing is
+    /// tried while the client does not validate or the game runs; only a failed recovery is
+    /// returned.
+    /// </summary>
+    internal AddonInstallResult? RecoverPending(WowClientDetection? client)
+        => Refuse(client, "DialogCloseGame", out string root) is { } refusal
+           && root.Length > 0 && !isGameRunning(Path.Combine(root, "Wow.exe")) ? refusal : null;
+
+    /// <summary>
     /// The checks every operation makes first: the client still validates, the game is not
     /// running, and no interrupted operation is left to recover.
     /// </summary>

@@ -96,9 +96,17 @@ public sealed class AddonInstallTests
 
         Assert.Equal(Loc.FormatText("InstallRecoveryPending", "disk full", "disk full"), result.Message);
         Assert.False(Directory.Exists(folder));
-        Assert.Equal(Loc.FormatText("RecoveryDone", 1), Service().Recover(client.Directory!).Message);
+        // The add-ons page recovers before its scan, but not while the game runs.
+        Assert.Null(new AddonPackageInstallService(new WowClientService(), _ => true).RecoverPending(client));
+        Assert.False(Directory.Exists(folder));
+        Assert.Null(Service().RecoverPending(client));
         Assert.Equal(["mine.lua"], FilesUnder(folder));
         Assert.Empty(FilesUnder(BackupRoot(client)));
+
+        // A journal that cannot be trusted is the failure the page shows.
+        var pending = Directory.CreateDirectory(Path.Combine(BackupRoot(client), "addons", "pending")).FullName;
+        File.WriteAllText(Path.Combine(pending, "broken.json"), "{");
+        Assert.Equal(Loc.Translate("RecoveryRecordInvalid"), Service().RecoverPending(client)?.Message);
     }
 
     [Fact]

@@ -69,4 +69,37 @@ public sealed class ProgramAccountServiceTests
         // A verified guest sends its own device code as the credential.
         Assert.Equal(DeviceCode, request.Headers.Authorization?.Parameter);
     }
+
+    [Fact]
+    public async Task SubmitSupportAsyncSendsTheGuestsDraftAndReadsTheNewTicket()
+    {
+        using var temp = new TempFolder();
+        var sent = "";
+        var handler = new AnsweringHandler(request =>
+        {
+            sent = request.Content!.ReadAsStringAsync().Result;
+            return AnsweringHandler.Text("""{"sent":true,"reportId":77}""");
+        });
+        var draft = new ProgramSupportDraft("support_program", "Cannot sign in", "The code is refused.");
+
+        var ticket = await new ProgramAccountService(new HttpClient(handler))
+            .SubmitSupportAsync(null, DeviceCode, 0, draft, "diagnostic text", RequestId, false, CancellationToken.None);
+
+        Assert.Equal(77u, ticket);
+        Assert.Equal("/program/support_submit", handler.Requests.Single().RequestUri!.AbsolutePath);
+        var body = JsonDocument.Parse(sent).RootElement;
+        Assert.Equal(["support_program", "Cannot sign in", "The code is refused.", "diagnostic text"],
+            new[] { "category", "title", "description", "diagnostic" }.Select(name => body.GetProperty(name).GetString()));
+        Assert.True(body.GetProperty("guest").GetBoolean());
+    }
+
+    [Fact]
+    public async Task SubmitSupportAsyncTurnsARefusalIntoItsCode()
+    {
+        using var temp = new TempFolder();
+        var client = AnsweringHandler.Client(_ => AnsweringHandler.Text("""{"error":"ticket_limit"}""", System.Net.HttpStatusCode.TooManyRequests));
+        var refusal = await Assert.ThrowsAsync<ProgramAccountException>(() => new ProgramAccountService(client)
+            .SubmitSupportAsync(null, DeviceCode, 0, new("support_other", "Title", "Text"), "", RequestId, true, CancellationToken.None));
+        Assert.Equal("ticket_limit", refusal.Code);
+    }
 }

@@ -26,8 +26,10 @@ public sealed class ProgramUpdateReleaseTests
 
         var report = JsonSerializer.Deserialize<PortableSelfCheck.Report>(File.ReadAllText(path), ProgramUpdateApplier.JsonOptions)!;
         Assert.Equal(ProgramUpdateService.CurrentVersion.ToString(3), report.Version);
-        Assert.Equal(report.Error is null ? 0 : 1, code);
-        // With the add-on packages checked, the notices and the game reference count too.
-        if (report.Packages > 0) Assert.True(report.Notices && report.ClientReference);
+        // The shipped build passes its own check, with every catalog package counted.
+        Assert.Null(report.Error);
+        Assert.Equal(0, code);
+        Assert.Equal(AddonCatalog.All.Count, report.Packages);
+        Assert.True(report.Notices && report.ClientReference);
     }
 }
