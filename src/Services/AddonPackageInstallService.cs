@@ -333,14 +333,17 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
     /// returned.
     /// </summary>
     internal AddonInstallResult? RecoverPending(WowClientDetection? client)
-        => Refuse(client, "DialogCloseGame", out string root) is { } refusal
-           && root.Length > 0 && !isGameRunning(Path.Combine(root, "Wow.exe")) ? refusal : null;
+        => Check(client, "DialogCloseGame", out string root) is null && Recover(root) is { Succeeded: false } failure ? failure : null;
 
     /// <summary>
     /// The checks every operation makes first: the client still validates, the game is not
     /// running, and no interrupted operation is left to recover.
     /// </summary>
     private AddonInstallResult? Refuse(WowClientDetection? client, string runningKey, out string root)
+        => Check(client, runningKey, out root) ?? (Recover(root) is { Succeeded: false } failure ? failure : null);
+
+    /// <summary>The client still validates and the game is not running.</summary>
+    private AddonInstallResult? Check(WowClientDetection? client, string runningKey, out string root)
     {
         root = "";
         if (client?.Directory is null || clients.Validate(client.Directory) is not { IsDetected: true, Directory: { } folder })
@@ -348,12 +351,7 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
             return new(false, Loc.Translate("ChooseVerifiedFirst"));
         }
         root = folder;
-        if (isGameRunning(Path.Combine(root, "Wow.exe")))
-        {
-            return new(false, Loc.Translate(runningKey));
-        }
-        AddonInstallResult recovery = Recover(root);
-        return recovery.Succeeded ? null : recovery;
+        return isGameRunning(Path.Combine(root, "Wow.exe")) ? new(false, Loc.Translate(runningKey)) : null;
     }
 
     /// <summary>
