@@ -193,7 +193,7 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
 
             string id = Guid.NewGuid().ToString("N"), scratch = Pending + "/" + id;
             journal = new(1, id, "install", addon.Id, scratch, [], []);
-            Write(Full(root, Pending + "/" + id + ".json"), journal);
+            ProgramUpdateApplier.WriteJson(Full(root, Pending + "/" + id + ".json"), journal, Json);
             Action<long> copied = AddonInstallProgress.Files(AddonInstallPhase.Copying, package.Files, progress);
             foreach (AddonPackageFile file in package.Files)
             {
@@ -226,9 +226,9 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
                 AddonInstallProgress.Files(AddonInstallPhase.VerifyingInstalled, package.Files, progress));
 
             Report(progress, AddonInstallPhase.Finishing, 0);
-            Write(Full(root, Records + "/" + addon.Id + ".json"), new AddonInstallRecord(1, addon.Id, package.AddonVersion,
+            ProgramUpdateApplier.WriteJson(Full(root, Records + "/" + addon.Id + ".json"), new AddonInstallRecord(1, addon.Id, package.AddonVersion,
                 package.PackageRevision, package.ContentSha256, id, DateTimeOffset.Now, package.OwnedFolders, files, preserved)
-            { LegacyRevision = package.LegacyRevision });
+            { LegacyRevision = package.LegacyRevision }, Json);
         }
         catch (Exception exception) when (Expected(exception))
         {
@@ -365,7 +365,7 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
             throw new IOException(Loc.FormatText("InstallDestinationExists", Full(root, to)));
         }
         journal.Moves.Add(new(from, to));
-        Write(Full(root, Pending + "/" + journal.TransactionId + ".json"), journal);
+        ProgramUpdateApplier.WriteJson(Full(root, Pending + "/" + journal.TransactionId + ".json"), journal, Json);
         Directory.CreateDirectory(Path.GetDirectoryName(Full(root, to))!);
         _move(Full(root, from), Full(root, to));
     }
@@ -444,14 +444,6 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
 
     private static void Report(Action<AddonStageProgress>? progress, AddonInstallPhase phase, double fraction)
         => AddonInstallProgress.Notify(progress, new AddonStageProgress(phase, fraction));
-
-    /// <summary>Writes a whole new file and then moves it over the old one, so a reader never meets half a file.</summary>
-    private static void Write<T>(string path, T value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, Json));
-        File.Move(path + ".tmp", path, overwrite: true);
-    }
 
     private static string Full(string root, string relative) => Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
 

@@ -178,12 +178,15 @@ internal static class ProgramUpdateApplier
         }
     }
 
-    /// <summary>Writes the value to a temporary file first and then moves it over the path, so a reader never sees half a file.</summary>
-    internal static void WriteJson<T>(string path, T value)
+    /// <summary>
+    /// Writes the value to a temporary file first and then moves it over the path, so a reader
+    /// never sees half a file. Without <paramref name="options"/> the update files' own are used.
+    /// </summary>
+    internal static void WriteJson<T>(string path, T value, JsonSerializerOptions? options = null)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var temporary = path + ".tmp";
-        File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(value, JsonOptions));
+        File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(value, options ?? JsonOptions));
         File.Move(temporary, path, true);
     }
 
