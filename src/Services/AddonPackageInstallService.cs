@@ -345,12 +345,11 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
     /// <summary>The client still validates and the game is not running.</summary>
     private AddonInstallResult? Check(WowClientDetection? client, string runningKey, out string root)
     {
-        root = "";
-        if (client?.Directory is null || clients.Validate(client.Directory) is not { IsDetected: true, Directory: { } folder })
+        root = clients.Revalidate(client) ?? "";
+        if (root.Length == 0)
         {
             return new(false, Loc.Translate("ChooseVerifiedFirst"));
         }
-        root = folder;
         return isGameRunning(Path.Combine(root, "Wow.exe")) ? new(false, Loc.Translate(runningKey)) : null;
     }
 

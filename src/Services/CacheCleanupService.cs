@@ -16,8 +16,7 @@ internal sealed class CacheCleanupService(WowClientService clients)
     /// </summary>
     public CacheCleanupResult Clear(WowClientDetection client)
     {
-        if (client is not { IsDetected: true, Directory: { } directory } || string.IsNullOrWhiteSpace(directory) ||
-            clients.Validate(directory) is not { IsDetected: true, Directory: { } root })
+        if (clients.Revalidate(client) is not { } root)
             return new(false, Loc.Translate("ChooseVerifiedFirst"));
         if (IsGameRunning(Path.Combine(root, "Wow.exe"))) return new(false, Loc.Translate("CacheGameRunning"));
         try

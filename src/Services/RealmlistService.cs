@@ -23,7 +23,7 @@ internal sealed class RealmlistService(WowClientService clients)
     private static readonly Regex HostLabel = new("^[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?$", RegexOptions.IgnoreCase);
 
     public RealmlistDetection Detect(WowClientDetection client) =>
-        Root(client) is { } root ? Detect(root) : NoClient();
+        clients.Revalidate(client) is { } root ? Detect(root) : NoClient();
 
     /// <summary>
     /// Points the realmlist at the address. The first change saves the original file and a record of
@@ -33,7 +33,7 @@ internal sealed class RealmlistService(WowClientService clients)
     {
         if (string.IsNullOrWhiteSpace(address)) return new(false, Loc.Translate("ToolsAddressNotSet"));
         if (!IsValidAddress(address)) return new(false, Loc.Translate("RealmlistInvalidAddress"));
-        if (Root(client) is not { } root) return new(false, NoClient().Message);
+        if (clients.Revalidate(client) is not { } root) return new(false, NoClient().Message);
         var found = Detect(root);
         if (found.State is not (RealmlistState.Found or RealmlistState.FileMissing)) return new(false, found.Message);
 
@@ -78,7 +78,7 @@ internal sealed class RealmlistService(WowClientService clients)
     /// </summary>
     public RealmlistResult Restore(WowClientDetection client)
     {
-        if (Root(client) is not { } root) return new(false, NoClient().Message);
+        if (clients.Revalidate(client) is not { } root) return new(false, NoClient().Message);
         var folder = RecordFolder(root);
         if (ReadRecord(folder) is not { } record) return new(false, Loc.Translate("RealmlistNotManaged"));
         var path = Path.Combine(root, "Data", record.Locale, "realmlist.wtf");
@@ -183,12 +183,6 @@ internal sealed class RealmlistService(WowClientService clients)
         var newline = text.Contains('\n') && !text.Contains("\r\n") ? "\n" : "\r\n";
         return written ? string.Join('\n', lines) : line + newline + text;
     }
-
-    /// <summary>The validated client folder, or null when the detection is stale or not a client.</summary>
-    private string? Root(WowClientDetection? client) =>
-        client is { IsDetected: true, Directory: { } directory } && !string.IsNullOrWhiteSpace(directory)
-            ? clients.Validate(directory) is { IsDetected: true, Directory: { } root } ? root : null
-            : null;
 
     private static RealmlistDetection NoClient() =>
         new(RealmlistState.NoClient, "", "", null, null, Loc.Translate("ChooseVerifiedFirst"));

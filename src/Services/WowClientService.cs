@@ -51,6 +51,12 @@ public sealed class WowClientService
         }
     }
 
+    /// <summary>The folder of a detection that still validates now, or null when it is stale or not a client.</summary>
+    internal string? Revalidate(WowClientDetection? client) =>
+        client is { IsDetected: true, Directory: { } directory } && !string.IsNullOrWhiteSpace(directory)
+            ? Validate(directory) is { IsDetected: true, Directory: { } root } ? root : null
+            : null;
+
     internal static IEnumerable<string> CandidateDirectories(string? preferredDirectory)
     {
         // A caller-preferred folder is tried ahead of the fixed locations, which are de-duplicated
