@@ -121,7 +121,7 @@ public partial class MainWindow
         // Only replaces a plain result message, an error, or its own earlier guidance, so other
         // messages shown in the play bar are left untouched.
         if (!IsInitialized
-            || (PlayLaunchMessageText.Tag as string != "Result" && !InlineAlert.IsError(PlayLaunchMessageText)))
+            || (PlayLaunchMessageText.Tag as string is not ("Result" or "AccountGuidance") && !InlineAlert.IsError(PlayLaunchMessageText)))
             return;
         bool blocked = LaunchGameButton.IsEnabled && _accountService.Connected
             && _accountService.GameAccess?.RequiresRepair == true;

@@ -340,7 +340,7 @@ public partial class MainWindow : Window
         {
             // Use Explorer's ShellExecute path. Passing a folder with UseShellExecute=false
             // makes .NET try to execute it as a file.
-            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException)
         {

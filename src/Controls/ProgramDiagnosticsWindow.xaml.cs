@@ -284,7 +284,7 @@ public partial class ProgramDiagnosticsWindow : Window
     }
 
     private static void StartBrowser(Uri uri)
-        => Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        => Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose();
 
     private void Title_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => DragMove();
 

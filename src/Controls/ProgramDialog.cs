@@ -126,7 +126,8 @@ public partial class ProgramDialog
             new Thickness(0, 10, 0, 0));
         if (item.Description.Length > 0)
             Text(item.Description, 14, "#D1C4AD", FontWeights.Normal, new Thickness(0, 12, 0, 0));
-        // The "scheduled start" label is paired with EndsAt.
+        // The countdown runs until the event starts, so the "scheduled start" label is paired
+        // with EndsAt, as the home page's "event has started" date is.
         Text(Localization.Loc.Translate("EventScheduledStart") + " "
              + WebsiteEvent.DateLabel(item.EndsAt), 12, "#B8AA8F", FontWeights.Normal,
             new Thickness(0, 16, 0, 0));

@@ -207,6 +207,9 @@ internal sealed class ChunkedDownloader
         long length = Math.Min(ChunkSize, file.Item.Size - start);
         Exception? last = null;
         int failures = 0;
+        // A retry starts the chunk again from its beginning, so only bytes past the furthest point
+        // already reported are reported again.
+        long reported = start;
         for (int attempt = 0; attempt < Attempts; attempt++)
         {
             // The source is re-read on every attempt, so a mirror activated by another connection
@@ -244,7 +247,11 @@ internal sealed class ChunkedDownloader
                     await file.WriteAsync(position, buffer.AsMemory(0, received), cancellation);
                     position += received;
                     remaining -= received;
-                    file.Item.Progress(received);
+                    if (position > reported)
+                    {
+                        file.Item.Progress(position - reported);
+                        reported = position;
+                    }
                     speed?.Record(received);
                 }
 
@@ -587,9 +594,17 @@ internal sealed class ChunkedDownloader
                 FileOptions.Asynchronous);
             // The .part file is sized up front so chunks can be written at any offset in any
             // order.
-            if (RandomAccess.GetLength(handle) != item.Size)
+            try
             {
-                RandomAccess.SetLength(handle, item.Size);
+                if (RandomAccess.GetLength(handle) != item.Size)
+                {
+                    RandomAccess.SetLength(handle, item.Size);
+                }
+            }
+            catch
+            {
+                handle.Dispose();
+                throw;
             }
 
             long bytes = 0;
@@ -646,9 +661,13 @@ internal sealed class ChunkedDownloader
             // The write handle is closed before hashing and moving. Otherwise the .part file would
             // still be open while it is replaced.
             _handle.Dispose();
-            await using FileStream check = new(
-                Part, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true);
-            string hash = Convert.ToHexString(await SHA256.HashDataAsync(check, cancellation));
+            // The hash stream is closed before the .part file is deleted or moved.
+            string hash;
+            await using (FileStream check = new(
+                Part, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true))
+            {
+                hash = Convert.ToHexString(await SHA256.HashDataAsync(check, cancellation));
+            }
             if (hash != Item.Sha256)
             {
                 // On a hash mismatch both the data and the map are deleted, so the next run starts

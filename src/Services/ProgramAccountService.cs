@@ -92,10 +92,12 @@ internal sealed class ProgramAccountService {
         await gate.WaitAsync(cancellation);
         try {
             // The revocation queue is drained in order, and each token is removed and saved only
-            // after its revoke succeeds. On the first failure the loop stops and the remaining
-            // tokens are kept for the next refresh.
+            // after its revoke succeeds or the server answers that the token is no longer valid.
+            // On any other failure the loop stops and the remaining tokens are kept for the next
+            // refresh.
             foreach (string token in document.Revocations ?? Array.Empty<string>()) {
-                try { await PostAsync<JsonElement>("revoke", new { version = Version }, token, cancellation);
+                try { try { await PostAsync<JsonElement>("revoke", new { version = Version }, token, cancellation); }
+                    catch (ProgramAccountException ex) when (ex.Code == "invalid_token") { }
                     // Every pass builds a new array, so the sequence being iterated is never
                     // modified during the loop.
                     Document next = document with { Revocations = document.Revocations!.Where(value => value != token).ToArray() };
