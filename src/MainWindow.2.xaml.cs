@@ -42,7 +42,7 @@ namespace CalreTra.App
             // setup stage.
             var initial = _setup ?? new GameSetupProgress(0,
                 new System.Collections.ObjectModel.ReadOnlyCollection<(SetupStepState, double)>(
-                    new List<(SetupStepState, double)>(Enumerable.Repeat((SetupStepState.Waiting, 0d), 5))),
+                    new List<(SetupStepState, double)>(Enumerable.Repeat((SetupStepState.Waiting, 0d), GameSetupPlan.StepCount))),
                 0, null, null, false);
             // A resumed run reuses the last progress snapshot but clears the paused flag so the
             // view shows it as running again.
@@ -212,7 +212,7 @@ namespace CalreTra.App
                 if (request.IsCancellationRequested || !ReferenceEquals(_newsCancellation, request)
                     || Loc.Language != language) return;
                 _newsLoaded = true;
-                // An empty answer is retried sooner: for example, 30 seconds instead of 5 minutes.
+                // An empty answer is retried sooner: 30 seconds instead of 5 minutes.
                 _nextNewsRefresh = DateTimeOffset.UtcNow + (items.Count > 0 ? TimeSpan.FromMinutes(5) : TimeSpan.FromSeconds(30));
                 if (items.Count == 0)
                 {
@@ -388,9 +388,7 @@ namespace CalreTra.App
                 var item = new MenuItem { Header = header, Style = (Style)FindResource("GameFolderMenuItem"),
                     IsEnabled = exists,
                     ToolTip = exists ? folder : Loc.Translate("GamePickerMissing"), Tag = selected ? "Selected" : null };
-                // A separate copy of the folder is taken for the click handler.
-                var candidate = folder;
-                item.Click += (_, _) => SelectRememberedGame(candidate);
+                item.Click += (_, _) => SelectRememberedGame(folder);
                 menu.Items.Add(item);
             }
             var browse = new MenuItem { Header = Loc.Translate("GamePickerBrowse"),

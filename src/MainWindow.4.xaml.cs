@@ -35,10 +35,10 @@ public partial class MainWindow
     /// Non-add-on items are always filtered out; a blank or whitespace search matches every add-on
     /// by name or description.
     /// </summary>
-    private bool MatchesAddonSearch(object item) => item is AddonItemViewModel a && (string.IsNullOrWhiteSpace(AddonSearchBox?.Text) ||
-        a.Name.Contains(AddonSearchBox.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) ||
-        a.Description.Contains(AddonSearchBox.Text.Trim(), StringComparison.CurrentCultureIgnoreCase));
-    private void OnVersionNoticeClosed(object? a, EventArgs b) => HideVersionCheckNotice();
+    private bool MatchesAddonSearch(object item) => item is AddonItemViewModel addon && (string.IsNullOrWhiteSpace(AddonSearchBox?.Text) ||
+        addon.Name.Contains(AddonSearchBox.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) ||
+        addon.Description.Contains(AddonSearchBox.Text.Trim(), StringComparison.CurrentCultureIgnoreCase));
+    private void OnVersionNoticeClosed(object? sender, EventArgs e) => HideVersionCheckNotice();
     private void OnCountdownTick(object? sender, EventArgs e) => RefreshCountdown();
     /// <summary>
     /// Deferred to Background priority so the refresh runs after the pending layout and input work.
@@ -46,12 +46,12 @@ public partial class MainWindow
     private void ScheduleCountdownRefresh(object? sender, EventArgs e) => Dispatcher.BeginInvoke(new Action(RefreshCountdown), DispatcherPriority.Background);
     private void OnVersionNoticeHidden(object? sender, EventArgs e) => HideVersionCheckNotice();
 
-    private static void ApplySectionVisibility(FrameworkElement page, FrameworkElement navTile, Section owner, ref Section a)
+    private static void ApplySectionVisibility(FrameworkElement page, FrameworkElement navTile, Section owner, ref Section current)
     {
         // Only the page whose owner matches the current section is visible; the rest collapse so
         // hidden pages take no layout space.
-        page.Visibility = a == owner ? Visibility.Visible : Visibility.Collapsed;
-        navTile.Tag = a == owner ? "Selected" : null;
+        page.Visibility = current == owner ? Visibility.Visible : Visibility.Collapsed;
+        navTile.Tag = current == owner ? "Selected" : null;
     }
 
     internal static void SetNavStatus(TextBlock target, string text, Color color)
@@ -63,8 +63,8 @@ public partial class MainWindow
     /// Add-ons without an approved package count as one unit of work, so they still move the batch
     /// progress.
     /// </summary>
-    internal static double GetAddonWorkWeight(AddonItemViewModel addon) => AddonPackageRepository.ApprovedFor(addon.Definition.Id) is { } m
-        ? AddonInstallProgress.Work(m.Files) : 1;
+    internal static double GetAddonWorkWeight(AddonItemViewModel addon) => AddonPackageRepository.ApprovedFor(addon.Definition.Id) is { } manifest
+        ? AddonInstallProgress.Work(manifest.Files) : 1;
     private sealed record NavStatusBrushes(Brush Normal, Brush Selected)
     { public static NavStatusBrushes From(Color color) => new(StatusBrush(color), StatusBrush(Color.FromRgb((byte)(color.R / 3), (byte)(color.G / 3), (byte)(color.B / 3)))); }
     /// <summary>
@@ -106,9 +106,9 @@ internal sealed class SetupStepRow(int index) : INotifyPropertyChanged
     }
     public string Number => Loc.Number(index + 1);
     public string Name => Loc.Translate($"PlayStep{index + 1}");
-    public string Detail => index switch { 0 => Loc.FormatText("PlayStep1Detail", Loc.Size(8_279_148_544L)),
-        1 => Loc.FormatText("PlayStep2Detail", Loc.Size(2_895_387_536L)), 2 => Loc.FormatText("PlayStep3Detail", Loc.Number(15_967L)),
-        3 => Loc.Translate("PlayStep4Detail"), _ => Loc.FormatText("PlayStep5Detail", 169, Loc.Size(17_790_260_581L)) };
+    public string Detail => index switch { 0 => Loc.FormatText("PlayStep1Detail", Loc.Size(GameSetupPlan.DiscBytes)),
+        1 => Loc.FormatText("PlayStep2Detail", Loc.Size(GameSetupPlan.UpdateBytes)), 2 => Loc.FormatText("PlayStep3Detail", Loc.Number(GameSetupPlan.RebuiltSounds)),
+        3 => Loc.Translate("PlayStep4Detail"), _ => Loc.FormatText("PlayStep5Detail", GameSetupPlan.ClientFiles, Loc.Size(GameSetupPlan.ClientBytes)) };
     public string State => Loc.Translate(state == SetupStepState.Done ? "PlayStepDone" : "PlayStepWaiting");
     public string PercentLabel => Loc.FormatText("PlayPercent", Math.Floor(BarPercent));
     public Visibility PauseVisibility => paused ? Visibility.Visible : Visibility.Collapsed;
@@ -116,7 +116,7 @@ internal sealed class SetupStepRow(int index) : INotifyPropertyChanged
     public Visibility ActiveVisibility => state == SetupStepState.Active ? Visibility.Visible : Visibility.Collapsed;
     /// <summary>
     /// Capped at 99.9 until the step is Done, so a running step never shows a full bar or reads
-    /// "100%"; e.g. 99.95 shows as 99.9 and PercentLabel floors it to 99.
+    /// "100%".
     /// </summary>
     public double BarPercent => state == SetupStepState.Done ? 100 : Math.Clamp(percent, 0, 99.9);
     /// <summary>

@@ -164,8 +164,7 @@ public partial class MainWindow
         // Keeps the selected event across reloads by Id, falling back to the first event.
         var selected = (HomeEventChoice.SelectedItem as WebsiteEvent)?.Id;
         _countdowns = feed?.Events ?? [];
-        // Offset of server clock from the local clock; if the server is 30 s ahead, the offset is
-        // +30 s and every countdown follows server time.
+        // Offset of server clock from the local clock, so every countdown follows server time.
         _countdownClockOffset = feed == null ? TimeSpan.Zero : feed.ServerTime - DateTimeOffset.UtcNow;
         HomeEventChoice.ItemsSource = _countdowns;
         HomeEventChoice.SelectedItem = _countdowns.FirstOrDefault(item => item.Id == selected) ?? _countdowns.FirstOrDefault();
@@ -197,8 +196,7 @@ public partial class MainWindow
         HomeEventDetailsButton.Visibility = item?.DetailsUri == null ? Visibility.Collapsed : Visibility.Visible;
         if (item == null)
             return;
-        // Rounds up so the display reaches zero only at the end; 90.2 s left shows 00:00:01:31,
-        // and past events clamp to 0.
+        // Rounds up so the display reaches zero only at the end, and past events clamp to 0.
         var remaining = Math.Max(0L, (long)Math.Ceiling((item.EndsAt - now).TotalSeconds));
         var complete = item.EndsAt <= now;
         HomeEventTimer.Visibility = complete ? Visibility.Collapsed : Visibility.Visible;

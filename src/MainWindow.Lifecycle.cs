@@ -60,9 +60,9 @@ public partial class MainWindow
         _realmStatus = status;
         // Only Online switches to the online artwork; Offline, Unavailable and the checking state
         // all share the offline images.
-        var released = status == RealmStatus.Online;
-        PlaqueImage.Source = LoadBrandingImage(released ? "plaque-online.png" : "plaque.png");
-        FooterCrestImage.Source = LoadBrandingImage(released ? "footer-crest-online.png" : "footer-crest.png");
+        var online = status == RealmStatus.Online;
+        PlaqueImage.Source = LoadBrandingImage(online ? "plaque-online.png" : "plaque.png");
+        FooterCrestImage.Source = LoadBrandingImage(online ? "footer-crest-online.png" : "footer-crest.png");
 
         ApplyRealmStatusTexts();
     }

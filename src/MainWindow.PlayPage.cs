@@ -117,7 +117,7 @@ public partial class MainWindow
         PlayCardHintText.Text = Translate(detected ? "PlayClientFolderSelectedHint" : "PlayClientFolderNotDetectedHint");
         PlaySecondButton.Content = Translate("ButtonChangeFolder");
         PlayDownloadHintText.Text = Translate(detected ? "PlayDownloadExistingHint" : "PlayDownloadNotDetectedHint");
-        PlayDownloadSizeHintText.Text = FormatText("PlayDownloadSizeHint", Size(11174536080L));
+        PlayDownloadSizeHintText.Text = FormatText("PlayDownloadSizeHint", Size(GameSetupPlan.DownloadBytes));
 
         LaunchGameButton.IsEnabled = playerReady;
         SetPlayBarClient(clientText, detected);
@@ -184,7 +184,7 @@ public partial class MainWindow
             ChooseClientFolder_OnClick(sender, e);
     }
 
-    // Writes the CalreTra server into realmlist.wtf.
+    // Writes the Bralalor server into realmlist.wtf.
     void PlayUseBralalorServer_OnClick(object sender, RoutedEventArgs e)
     {
         // When BralalorServer.RealmlistAddress is null, an empty string is passed and Configure
@@ -232,9 +232,9 @@ public partial class MainWindow
         PlayRingCaptionText.Text = Translate(setup.Paused ? "PlayRingPaused" : "PlayRingSetup");
         // The step shown is the first unfinished one, capped at 5 because there are five setup
         // steps. With all five Done it still reads "5 / 5", not "6 / 5".
-        PlayRingCounterText.Text = FormatText("PlayCounterStep", Math.Min(completed + 1, 5), 5);
+        PlayRingCounterText.Text = FormatText("PlayCounterStep", Math.Min(completed + 1, GameSetupPlan.StepCount), GameSetupPlan.StepCount);
         PlayRingCounterText.Foreground = new SolidColorBrush(
-            Color.FromRgb((byte)0xC6, (byte)0xA9, (byte)0x61));
+            Color.FromRgb(0xC6, 0xA9, 0x61));
 
         for (int i = 0; i < _setupRows.Length; i++)
             _setupRows[i].Apply(setup.Steps[i].State, setup.Steps[i].Percent, setup.Paused);
@@ -260,7 +260,7 @@ public partial class MainWindow
         // When every step is Done but the setup object is still present, the work left has no
         // measurable size. The bar turns indeterminate, unless setup is paused.
         PlayOverallProgressBar.IsIndeterminate = finishingLastStep && !setup.Paused;
-        PlayDownloadedText.Text = FormatText("PlayDownloadedOf", Size(setup.DownloadedBytes), Size(11174536080L));
+        PlayDownloadedText.Text = FormatText("PlayDownloadedOf", Size(setup.DownloadedBytes), Size(GameSetupPlan.DownloadBytes));
         PlaySpeedText.Text = setup.Paused ? Translate("PlayPaused") : setup.BytesPerSecond is { } bytesPerSecond ? $"{Size((long)bytesPerSecond)}/s" : "";
         PlayTimeLeftText.Text = setup.Paused || setup.TimeLeft is not { } timeLeft ? "" : FormatText("PlayAboutMinutes", Math.Max(1, (int)Math.Round(timeLeft.TotalMinutes)));
         PlaySetupFolderText.Text = FormatText("PlaySetupTarget", _setupFolder ?? "—");
@@ -308,7 +308,7 @@ public partial class MainWindow
         PlayOverallProgressBar.Value = 100;
         PlayOverallProgressBar.IsIndeterminate = false;
         PlayOverallProgressBar.Appearance = ProgressAppearance.Complete;
-        PlayDownloadedText.Text = FormatText("PlayVerifiedFiles", 169);
+        PlayDownloadedText.Text = FormatText("PlayVerifiedFiles", GameSetupPlan.ClientFiles);
         PlaySpeedText.Text = PlayTimeLeftText.Text = "";
         PlaySetupFolderText.Text = FormatText("PlaySetupTarget", _setupFinished!.Value.Folder);
         PlayCardHintText.Text = Translate("PlaySetupCompletedHint");
@@ -346,12 +346,10 @@ public partial class MainWindow
 
         _setupFolder = folder;
         long downloaded = GameSetupService.DownloadedBytes(folder);
-        // Download progress is measured against the full download size used on this page,
-        // 11174536080 bytes. Half of it downloaded gives a fraction of 0.5.
-        double downloadedFraction = downloaded / 11174536080d;
-        // Overall percent equals the download step's weight times the fraction. For example, with
-        // a weight of 60 and a fraction of 0.5, the ring shows 30.
-        double downloadWeight = GameSetupPlan.StepRanges[1].Item2;
+        // Download progress is measured against the full download size used on this page.
+        double downloadedFraction = downloaded / (double)GameSetupPlan.DownloadBytes;
+        // Overall percent equals the download step's weight times the fraction.
+        double downloadWeight = GameSetupPlan.StepRanges[1].High;
         List<(SetupStepState, double)> steps =
             [(SetupStepState.Active, Math.Min(100, downloadedFraction * 100)),
              (SetupStepState.Active, Math.Min(100, downloadedFraction * 100)),
@@ -411,9 +409,9 @@ public partial class MainWindow
             ProgramDialog.Show(this, ex.Message, Translate("SetupConfirmTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (ProgramDialog.ShowGameDownload(this, gameFolder, 11174536080L,
+        if (ProgramDialog.ShowGameDownload(this, gameFolder, GameSetupPlan.DownloadBytes,
                 GameSetupService.RequiredSpace,
-                17790260581L) != MessageBoxResult.OK) return;
+                GameSetupPlan.ClientBytes) != MessageBoxResult.OK) return;
         // The folder is saved before the run starts, so RestoreUnfinishedSetup can pick it up if
         // the app closes mid-download.
         _setupFolder = gameFolder;

@@ -106,7 +106,7 @@ public partial class MainWindow
         ProgramVersionText.ToolTip = Loc.FormatText("ProgramVersion", _updateService.Current.ToString(3));
         HeaderProgramVersionText.Text = "v" + _updateService.Current.ToString(3);
         var feed = _updateCheck?.Feed;
-        // Example: 30 of 120 bytes gives 25 percent; an unknown total of zero shows 0.
+        // An unknown total of zero shows 0.
         var percent = _updateDownload is { Total: > 0 } progress
             ? Math.Clamp(100d * progress.Received / progress.Total, 0d, 100d)
             : 0d;

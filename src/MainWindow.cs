@@ -258,9 +258,9 @@ public partial class MainWindow
         var preparing = value.Phase == AddonInstallPhase.Preparing;
         var success = value.Finished && value.Failures == 0;
         var failed = value.Finished && value.Failures > 0;
-        string state = success ? "#A4DA79" : failed ? "#F06464" : "#E5C987";
+        string accent = success ? "#A4DA79" : failed ? "#F06464" : "#E5C987";
         AddonInstallHeading.Foreground = AddonInstallPercentText.Foreground =
-            (Brush)new BrushConverter().ConvertFromString(state)!;
+            (Brush)new BrushConverter().ConvertFromString(accent)!;
         AddonInstallProgressPanel.BorderBrush = (Brush)new BrushConverter().ConvertFromString(
             success ? "#526D32" : failed ? "#8F4641" : "#72562D")!;
         AddonInstallHeading.Text = Loc.Translate(preparing ? "AddonProgressPreparing"
@@ -301,10 +301,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Under 90 s, the value is rounded up to a multiple of 5 seconds with a minimum of 5: 0.4 s
-    /// gives 5 and 41 s gives 45. Below the 1-second floor the result would be 0, which is why
-    /// Math.Max lifts it, though after ceiling to 5 it is already at least 5 for any positive time.
-    /// From 90 s on, whole minutes are rounded up: 90 s gives 2 minutes.
+    /// Under 90 s, the value is rounded up to a multiple of 5 seconds, at least 1. From 90 s on,
+    /// whole minutes are rounded up.
     /// </summary>
     private static string AddonDuration(TimeSpan time) => time.TotalSeconds < 90
         ? Loc.FormatText("AddonProgressSeconds", Math.Max(1, (int)Math.Ceiling(time.TotalSeconds / 5) * 5))

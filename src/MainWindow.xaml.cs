@@ -92,8 +92,7 @@ public partial class MainWindow : Window
             element.Measure(new Size(width, double.PositiveInfinity));
             listHeight += element.DesiredSize.Height;
             // The total is rounded up and the room rounded down, so a fractional overshoot counts
-            // as not fitting. For example, a total of 120.2 against 120.9 of room compares 121
-            // with 120 and returns false.
+            // as not fitting.
             if (Math.Ceiling(listHeight) > Math.Floor(height))
             {
                 return false;
@@ -120,7 +119,7 @@ public partial class MainWindow : Window
         _knownClientFolders = AppSettings.LoadClientFolders().ToList();
         // One row per setup step, indexed 0 to 4, built before the window exists so PlaySetupSteps
         // can bind to them after InitializeComponent.
-        _setupRows = Enumerable.Range(0, 5).Select(index => new SetupStepRow(index)).ToArray();
+        _setupRows = Enumerable.Range(0, GameSetupPlan.StepCount).Select(index => new SetupStepRow(index)).ToArray();
         _setupService = new GameSetupService(SetupHttp);
         _news = Array.Empty<NewsCard>();
         _newsService = new NewsService();
@@ -383,12 +382,12 @@ public partial class MainWindow : Window
 
     private void ShowSection(Section section)
     {
-        void ApplySectionVisibility(FrameworkElement page, FrameworkElement button, Section current)
+        void ApplySectionVisibility(FrameworkElement page, FrameworkElement button, Section owner)
         {
-            page.Visibility = section == current ? Visibility.Visible : Visibility.Collapsed;
+            page.Visibility = section == owner ? Visibility.Visible : Visibility.Collapsed;
             if (button is System.Windows.Controls.Primitives.ToggleButton toggle)
             {
-                toggle.IsChecked = section == current;
+                toggle.IsChecked = section == owner;
             }
         }
         ApplySectionVisibility(HomePage, HomeNavButton, Section.Home);

@@ -85,7 +85,7 @@ internal sealed class GameFileCheckScreen
         downloadIntro.FontWeight = FontWeights.SemiBold;
         recovery.Children.Add(downloadIntro);
         recovery.Children.Add(ToolScreenStyle.Text(Loc.FormatText("FilesDownloadHint",
-            Loc.Size(11_174_536_080), Loc.Size(GameSetupService.RequiredSpace)), 12, 3));
+            Loc.Size(GameSetupPlan.DownloadBytes), Loc.Size(GameSetupService.RequiredSpace)), 12, 3));
         recovery.Children.Add(ToolScreenStyle.Text(Loc.Translate("FilesRepairHint"), 12, 12));
         body.Children.Add(recovery);
         WrapPanel filesButtons = new() { HorizontalAlignment = HorizontalAlignment.Center };
