@@ -105,7 +105,7 @@ internal static class AddonContentInspection
             int changed = expected.Values.Count(file => current.TryGetValue(file.Path, out AddonPackageFile? installed)
                 && (file.Size != installed.Size || !file.Sha256.Equals(installed.Sha256, StringComparison.OrdinalIgnoreCase)));
 
-            AddonDetection platform = new AddonDetectionService().Detect(root, addon);
+            AddonDetection detection = new AddonDetectionService().Detect(root, addon);
             bool physicalFolder = package.OwnedFolders.Any(folder => Directory.Exists(Path.Combine(addons, folder)));
             // The record is honoured only if the files on disk equal its file list exactly, in the
             // same sorted order.
@@ -116,8 +116,8 @@ internal static class AddonContentInspection
             AddonState state = record is not null && !recordAdmitted ? AddonState.ModifiedFiles
                 : record is not null && record.PackageRevision < package.PackageRevision ? AddonState.UpdateAvailable
                 : changed == 0 && extra == 0 && missing == 0 ? AddonState.Installed
-                : !physicalFolder ? platform.State
-                : platform.State == AddonState.PartiallyInstalled ? AddonState.PartiallyInstalled
+                : !physicalFolder ? detection.State
+                : detection.State == AddonState.PartiallyInstalled ? AddonState.PartiallyInstalled
                 : AddonState.DifferentVersion;
             // Without an admitted record a revision is reported only on an exact match with the
             // package; otherwise it stays unknown.
@@ -128,9 +128,9 @@ internal static class AddonContentInspection
                 AddonState.UpdateAvailable => Loc.Translate("AddonUpdateAvailable"),
                 AddonState.ModifiedFiles => Loc.Translate("AddonModifiedFiles"),
                 AddonState.DifferentVersion => Loc.Translate("AddonDifferentFiles"),
-                _ => platform.Status
+                _ => detection.Status
             };
-            string? detectedVersion = record?.AddonVersion ?? platform.InstalledVersion;
+            string? detectedVersion = record?.AddonVersion ?? detection.InstalledVersion;
             return new(state, status, detectedVersion, installedRevision, package.PackageRevision,
                 changed, missing, extra, actualSnapshot, record is not null, physicalFolder,
                 state is AddonState.ModifiedFiles ? Loc.Translate("AddonModifiedBlocked") : null,
@@ -139,7 +139,7 @@ internal static class AddonContentInspection
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException or System.Text.Json.JsonException or ArgumentException or InvalidDataException)
         {
-            return new(CalreTra.App.Models.AddonState.ContentUnavailable, Loc.Translate("AddonContentUnavailable"), null, null, null, 0, 0, 0, null,
+            return new(AddonState.ContentUnavailable, Loc.Translate("AddonContentUnavailable"), null, null, null, 0, 0, 0, null,
                 false, false, Loc.FormatText("AddonReadProblem", exception.Message), null, null);
         }
     }

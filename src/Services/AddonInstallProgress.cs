@@ -38,8 +38,7 @@ internal static class AddonInstallProgress
     }
 
     /// <summary>
-    /// Maps a phase fraction onto the whole install; for example, Copying at 0.5 gives 0.45 + 0.20
-    /// × 0.5 = 0.55. Unlisted phases report 0.
+    /// Maps a phase fraction onto the whole install. Unlisted phases report 0.
     /// </summary>
     internal static double Fraction(AddonStageProgress progress)
     {

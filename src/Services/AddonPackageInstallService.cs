@@ -303,10 +303,10 @@ internal sealed class AddonPackageInstallService(WowClientService clients, Func<
                     throw new JsonException();
                 }
                 AddonPackageManifestService.ValidatePath(journal.AddonId, directory: true);
-                foreach (string step in journal.Moves.SelectMany(static step => new[] { step.From, step.To })
+                foreach (string relativePath in journal.Moves.SelectMany(static step => new[] { step.From, step.To })
                     .Concat(journal.DiscardOnCommit).Append(journal.Scratch))
                 {
-                    AddonPackageManifestService.ValidatePath(step);
+                    AddonPackageManifestService.ValidatePath(relativePath);
                 }
                 AddonInstallRecord? record = ReadExistingRecord(root, journal.AddonId);
                 committed = journal.Operation == "remove" ? record is null : record?.TransactionId == journal.TransactionId;

@@ -13,8 +13,8 @@ namespace CalreTra.App.Services {
             if (now < 6 || percent < 2 || percent >= 100 || samples.Count < 5) return null;
             var points = samples.ToArray();
             // Each rate is percent per second between consecutive samples; with up to 9 samples
-            // there are at most 8 rates, e.g. 40% to 43% over 1.5 s gives 2.
-            var rates = points.Zip(points.Skip(1), (a, b) => (b.Percent - a.Percent) / (b.At - a.At)).ToArray();
+            // there are at most 8 rates.
+            var rates = points.Zip(points.Skip(1), (previous, next) => (next.Percent - previous.Percent) / (next.At - previous.At)).ToArray();
             var average = rates.Average();
             if (rates.TakeLast(3).All(rate => rate <= 0) || average <= 0) return null;
             var deviation = Math.Sqrt(rates.Average(rate => Math.Pow(rate - average, 2)));

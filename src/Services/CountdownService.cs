@@ -55,11 +55,11 @@ internal sealed record WebsiteEvent(
         // Daylight time is tested on the converted local value, so the label follows the date's
         // own offset, not today's.
         bool dst = tz.IsDaylightSavingTime(local);
-        var choice = Loc.Language is AppLanguage.Czech
+        var zone = Loc.Language is AppLanguage.Czech
             ? dst ? "SELČ" : "SEČ"
             : dst ? "CEST" : "CET";
         // Invariant culture keeps the digits and separators fixed whatever the user's culture is.
-        return local.ToString("dd.MM.yyyy - HH:mm", CultureInfo.InvariantCulture) + " (" + choice + ")";
+        return local.ToString("dd.MM.yyyy - HH:mm", CultureInfo.InvariantCulture) + " (" + zone + ")";
     }
 }
 

@@ -22,7 +22,7 @@ internal sealed class GameSetupService
     internal const string DefaultFolderName = "World of Warcraft 3.3.5a";
 
     internal static readonly Uri SourceUri = new("https://archive.org/download/wow-3.x-retail/");
-    internal static readonly ClientFile Disc = new("Clients/WoW-3.0.1.8874-EU-combo.iso", 8279148544L,
+    internal static readonly ClientFile Disc = new("Clients/WoW-3.0.1.8874-EU-combo.iso", Models.GameSetupPlan.DiscBytes,
         "C5043AEBB5456CF2B00B232190A39DC4AAB915D102A453DA1A37CB0D4332200D", null, null);
 
     internal static readonly ClientFile[] Updates = [
@@ -305,7 +305,7 @@ internal sealed class GameSetupService
 
         private readonly object _gate = new object();
 
-        private readonly double[] _steps = new double[5];
+        private readonly double[] _steps = new double[Models.GameSetupPlan.StepCount];
 
         private readonly long[] _bytes = new long[2];
 
@@ -330,7 +330,7 @@ internal sealed class GameSetupService
                 // file is downloaded again, can take the bar back without going below zero. A zero
                 // total counts as a finished stage rather than dividing by zero.
                 _bytes[step] = Math.Clamp(_bytes[step] + delta, 0L, total);
-                _steps[step] = total == 0L ? 1.0 : (double)_bytes[step] / (double)total;
+                _steps[step] = total == 0L ? 1.0 : (double)_bytes[step] / total;
                 Publish(force: false);
             }
         }
@@ -367,29 +367,28 @@ internal sealed class GameSetupService
             // Speed is measured only while either download stage is unfinished and the sample
             // window spans more than half a second; otherwise it is null so the display shows no
             // rate.
-            double? speed = stillDownloading && seconds > 0.5 ? (total - oldest.Downloaded) / seconds : (double?)null;
+            double? speed = stillDownloading && seconds > 0.5 ? (total - oldest.Downloaded) / seconds : null;
             double overall = 0.0;
             var steps = new List<(Models.SetupStepState, double)>();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Models.GameSetupPlan.StepCount; i++)
             {
                 var (start, end) = Models.GameSetupPlan.StepRanges[i];
                 overall += (end - start) * _steps[i];
                 // A stage counts as running once it has any progress, or once every earlier stage
                 // is complete; otherwise it stays pending.
-                bool done = _steps[i] > 0.0
+                bool started = _steps[i] > 0.0
                     || new ArraySegment<double>(_steps, 0, i).All(delegate(double value) { return value >= 1.0; });
                 steps.Add((
                     _steps[i] >= 1.0 ? Models.SetupStepState.Done
-                        : done ? Models.SetupStepState.Active : Models.SetupStepState.Waiting,
+                        : started ? Models.SetupStepState.Active : Models.SetupStepState.Waiting,
                     _steps[i] * 100.0));
             }
             TimeSpan? remaining = null;
             if (stillDownloading && speed is { } rate && rate > 1.0)
             {
                 // The time left while downloading is the remaining bytes over the current rate
-                // plus a fixed 360 seconds for the build stages. For example, with 1,174,536,080
-                // bytes left at 10,000,000 bytes per second that is about 117 + 360 = 477 seconds.
-                double remainingBytes = Math.Max(0.0, 11_174_536_080.0 - total);
+                // plus a fixed 360 seconds for the build stages.
+                double remainingBytes = Math.Max(0.0, Models.GameSetupPlan.DownloadBytes - total);
                 remaining = TimeSpan.FromSeconds(remainingBytes / rate + 360.0);
             }
             else if (!stillDownloading)
@@ -398,7 +397,7 @@ internal sealed class GameSetupService
                 // gained since the first report of this phase. No estimate is given until ten
                 // seconds have passed and the rate is positive, so the first noisy readings are
                 // not shown.
-                double buildDone = overall - Models.GameSetupPlan.StepRanges[2].Item1;
+                double buildDone = overall - Models.GameSetupPlan.StepRanges[2].Low;
                 _buildStart ??= (now, buildDone);
                 double buildRate = (buildDone - _buildStart.Value.Percent)
                     / Math.Max(1.0, now - _buildStart.Value.Seconds);

@@ -257,13 +257,13 @@ public sealed partial class NewsService
         // Only WebP, JPEG and PNG signatures are accepted before the decoder
         // gets a byte, since BitmapDecoder.Create would otherwise pick any
         // installed codec. The buffer spans everything written to the stream.
-        ReadOnlySpan<byte> hdr = data.GetBuffer().AsSpan(0, (int)data.Length);
+        ReadOnlySpan<byte> header = data.GetBuffer().AsSpan(0, (int)data.Length);
         // WebP needs at least 12 bytes because "WEBP" sits at offsets 8 to 11; shorter data fails
         // StartsWith for the other formats too.
-        bool isWebp = hdr.Length >= 12 && hdr.StartsWith("RIFF"u8)
-            && hdr.Slice(8, 4).SequenceEqual("WEBP"u8);
-        if (!isWebp && !hdr.StartsWith<byte>([0xFF, 0xD8, 0xFF])
-            && !hdr.StartsWith<byte>([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]))
+        bool isWebp = header.Length >= 12 && header.StartsWith("RIFF"u8)
+            && header.Slice(8, 4).SequenceEqual("WEBP"u8);
+        if (!isWebp && !header.StartsWith<byte>([0xFF, 0xD8, 0xFF])
+            && !header.StartsWith<byte>([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]))
         {
             return null;
         }
@@ -289,8 +289,7 @@ public sealed partial class NewsService
         image.CacheOption = BitmapCacheOption.OnLoad;
         image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
         image.StreamSource = data;
-        // Only the longer side is bounded, so the aspect ratio is kept; for example 1200x800
-        // decodes at width 480 and height 320.
+        // Only the longer side is bounded, so the aspect ratio is kept.
         if (frame.PixelWidth >= frame.PixelHeight && frame.PixelWidth > DisplayDimension)
         {
             image.DecodePixelWidth = DisplayDimension;

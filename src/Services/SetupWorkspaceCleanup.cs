@@ -22,7 +22,7 @@ internal static class SetupWorkspaceCleanup
         // can never aim deletion at the game folder itself or a sibling.
         var root = Path.Combine(Path.TrimEndingDirectorySeparator(Path.GetFullPath(game)), ".CalreTra-program-setup");
         long freed = 0;
-        string nextPath = root;
+        string currentPath = root;
         for (int attempt = 0; ; attempt++)
         {
             try
@@ -38,10 +38,10 @@ internal static class SetupWorkspaceCleanup
                 var pending = new Stack<string>(); pending.Push(root);
                 while (pending.TryPop(out var directory))
                 {
-                    nextPath = directory; RejectLinks(directory); directories.Add(directory);
+                    currentPath = directory; RejectLinks(directory); directories.Add(directory);
                     foreach (var entry in Directory.EnumerateFileSystemEntries(directory))
                     {
-                        nextPath = entry; RejectLinks(entry);
+                        currentPath = entry; RejectLinks(entry);
                         if (Directory.Exists(entry)) pending.Push(entry);
                         else files.Add(entry);
                     }
@@ -49,7 +49,7 @@ internal static class SetupWorkspaceCleanup
 
                 foreach (var file in files)
                 {
-                    nextPath = file; RejectLinks(file);
+                    currentPath = file; RejectLinks(file);
                     // The size is read before deletion, so FreedBytes counts only files actually
                     // removed; a retry restarts the walk and does not count those files again.
                     long size = new FileInfo(file).Length; ClearReadOnly(file); File.Delete(file); freed += size;
@@ -58,18 +58,18 @@ internal static class SetupWorkspaceCleanup
                 // meets an empty directory.
                 foreach (var directory in directories.OrderByDescending(path => path.Length))
                 {
-                    nextPath = directory; RejectLinks(directory); ClearReadOnly(directory); Directory.Delete(directory, false);
+                    currentPath = directory; RejectLinks(directory); ClearReadOnly(directory); Directory.Delete(directory, false);
                 }
                 return new SetupCleanupResult(true, freed);
             }
             catch (InvalidDataException error)
             {
-                return new SetupCleanupResult(false, freed, nextPath, error.Message, error);
+                return new SetupCleanupResult(false, freed, currentPath, error.Message, error);
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or SecurityException)
             {
                 if (attempt >= 3 || cancellation.IsCancellationRequested)
-                    return new SetupCleanupResult(false, freed, nextPath, error.Message, error);
+                    return new SetupCleanupResult(false, freed, currentPath, error.Message, error);
                 // Backoff grows linearly (150, 300, then 450 ms) and wakes early on cancellation;
                 // after the fourth failure the last error is returned with the path being handled.
                 cancellation.WaitHandle.WaitOne(150 * (attempt + 1));

@@ -38,11 +38,11 @@ internal sealed class WowClientDiscoveryService
             if (!File.Exists(wow)) return;
             try
             {
-                var attributes = new FileInfo(wow);
+                var file = new FileInfo(wow);
                 // Offline or cloud-placeholder executables and linked Wow.exe files are skipped,
                 // so a scan never triggers a download or follows a redirect.
-                if ((attributes.Attributes & (FileAttributes.Offline | RecallOnDataAccess)) != 0 ||
-                    attributes.LinkTarget is not null) return;
+                if ((file.Attributes & (FileAttributes.Offline | RecallOnDataAccess)) != 0 ||
+                    file.LinkTarget is not null) return;
                 if (_clients.Validate(game).IsDetected) found(game);
             }
             catch (Exception error) when (Unreadable(error)) { }
