@@ -60,8 +60,8 @@ internal sealed class ChunkedDownloader
             {
                 if (done[chunk] == 1)
                 {
-                    // The last chunk may be shorter. Example: a 20 MiB file gives 8 + 8 + 4 MiB.
-                    bytes += Math.Min(ChunkSize, size - (long)chunk * ChunkSize);
+                    // The last chunk may be shorter.
+                    bytes += Math.Min(ChunkSize, size - chunk * ChunkSize);
                 }
             }
 
@@ -203,7 +203,7 @@ internal sealed class ChunkedDownloader
         PrimarySpeed? speed,
         CancellationToken cancellation)
     {
-        long start = (long)chunk * ChunkSize;
+        long start = chunk * ChunkSize;
         long length = Math.Min(ChunkSize, file.Item.Size - start);
         Exception? last = null;
         int failures = 0;
@@ -280,12 +280,11 @@ internal sealed class ChunkedDownloader
                 }
 
                 // Backoff is 2^attempt seconds with the exponent capped at 4, plus up to one
-                // second of jitter: about 1, 2, 4, 8, 16, 16, 16 s. The 30 s cap is never reached
-                // with these numbers.
+                // second of jitter.
                 await Task.Delay(
                     TimeSpan.FromSeconds(Math.Min(
                         30,
-                        (double)(1 << Math.Min(attempt, 4)) +
+                        (1 << Math.Min(attempt, 4)) +
                         Random.Shared.NextDouble())),
                     cancellation);
             }
@@ -405,7 +404,6 @@ internal sealed class ChunkedDownloader
                 double primaryRate = (speed.Bytes - probeStartBytes) /
                                      System.Diagnostics.Stopwatch.GetElapsedTime(probeStarted).TotalSeconds;
                 // The mirror must reach at least 256 KiB/s and 1.5 times the better primary rate.
-                // Example: primary at 600 KiB/s needs a mirror at 900 KiB/s or more.
                 if (mirrorRate >= Math.Max(
                     MinimumMirrorBytesPerSecond, 1.5 * Math.Max(slowRate, primaryRate)))
                 {
@@ -443,7 +441,7 @@ internal sealed class ChunkedDownloader
         long received = 0;
         // Timing starts after the response headers arrive, so the measured rate covers body
         // transfer only.
-        long last = System.Diagnostics.Stopwatch.GetTimestamp();
+        long started = System.Diagnostics.Stopwatch.GetTimestamp();
         while (remaining > 0)
         {
             using var read = new CancellationTokenSource(_stall);
@@ -461,7 +459,7 @@ internal sealed class ChunkedDownloader
             received += part;
         }
 
-        return received / System.Diagnostics.Stopwatch.GetElapsedTime(last).TotalSeconds;
+        return received / System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalSeconds;
     }
 
     private static bool IsUnavailable(Exception error)
@@ -612,7 +610,7 @@ internal sealed class ChunkedDownloader
             {
                 if (done[chunk] == 1)
                 {
-                    bytes += Math.Min(ChunkSize, item.Size - (long)chunk * ChunkSize);
+                    bytes += Math.Min(ChunkSize, item.Size - chunk * ChunkSize);
                 }
             }
 

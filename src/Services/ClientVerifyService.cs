@@ -50,8 +50,8 @@ internal sealed class ClientVerifyService
         {
             try
             {
-                FileInfo file1 = new(Path.Combine(directory, file.Path.Replace('/', Path.DirectorySeparatorChar)));
-                if (file1.Exists && (file1.Length == file.Size || built.TryGetValue(file.Path, out ClientFile? recorded) && recorded.Size == file1.Length))
+                FileInfo info = new(Path.Combine(directory, file.Path.Replace('/', Path.DirectorySeparatorChar)));
+                if (info.Exists && (info.Length == file.Size || built.TryGetValue(file.Path, out ClientFile? recorded) && recorded.Size == info.Length))
                 {
                     matching++;
                 }
@@ -98,10 +98,10 @@ internal sealed class ClientVerifyService
                 progress?.Report(new ClientDownloadProgress(size, manifest.TotalSize, ++reported, manifest.Files.Count));
             }
             int matching = manifest.Files.Count - missing.Count - different.Count;
-            string total = missing.Count + different.Count == 0
+            string message = missing.Count + different.Count == 0
                 ? Loc.FormatText("FilesMatch", matching)
                 : Loc.FormatText("FilesSummary", matching, missing.Count, different.Count);
-            return new ClientCheckResult(true, matching, missing, different, total);
+            return new ClientCheckResult(true, matching, missing, different, message);
         }
         catch (OperationCanceledException)
         {
@@ -287,8 +287,7 @@ internal sealed class ClientVerifyService
         List<ClientFile> products = [];
         List<string> mismatched = [];
         // Files with archive content are read twice, once for the fingerprint and once for the
-        // hash, so they weigh double. For example, a 100-byte plain file and a 50-byte archive
-        // give a total of 200.
+        // hash, so they weigh double.
         long total = manifest.Files.Sum(file => file.Content is null ? file.Size : 2 * file.Size);
         long done = 0;
         void Report(long bytes)
@@ -299,11 +298,10 @@ internal sealed class ClientVerifyService
         }
 
         List<ClientFile> archives = manifest.Files.Where(file => file.Content is not null && File.Exists(Resolve(root, file.Path))).ToList();
-        string source = root;
         List<string> referenced = [];
         referenced.AddRange(archives.Select(file => file.Path));
         IReadOnlyDictionary<string, (int Files, string Fingerprint)> extracted = ArchiveFingerprint.ForClient(
-            source,
+            root,
             referenced,
             cancellation,
             new Relay(bytes => Report(bytes)));
@@ -410,9 +408,9 @@ internal sealed class ClientVerifyService
         Require(client is not null && client.IsDetected && client.Directory is not null && !string.IsNullOrWhiteSpace(client.Directory), Loc.Translate("ChooseVerifiedFirst"));
         // The chosen folder is validated again rather than trusting the earlier detection, then
         // every ancestor is checked for links.
-        WowClientDetection checked_client = _clients.Validate(client!.Directory!);
-        Require(checked_client is not null && checked_client.IsDetected && checked_client.Directory is not null, Loc.Translate("ClientReverifyFailedNothingChanged"));
-        string root = checked_client!.Directory!;
+        WowClientDetection validated = _clients.Validate(client!.Directory!);
+        Require(validated is not null && validated.IsDetected && validated.Directory is not null, Loc.Translate("ClientReverifyFailedNothingChanged"));
+        string root = validated!.Directory!;
         for (DirectoryInfo? directory = new(root); directory is not null; directory = directory.Parent)
         {
             RejectPath(directory.FullName);

@@ -156,7 +156,7 @@ internal sealed class ProgramAccountService {
         catch { }
     }
     internal async Task SendDiagnosticsAsync(long accountId, uint reportId, string body, string requestKey, bool czech, CancellationToken cancellation) {
-        if (reportId <= 0 || string.IsNullOrWhiteSpace(body) || Encoding.UTF8.GetByteCount(body) > 65_536) throw new ProgramAccountException("diagnostic_invalid", false);
+        if (reportId <= 0 || string.IsNullOrWhiteSpace(body) || Encoding.UTF8.GetByteCount(body) > ProgramDiagnostics.SendBytes) throw new ProgramAccountException("diagnostic_invalid", false);
         await gate.WaitAsync(cancellation);
         try {
             string? token = document.Token;
@@ -200,7 +200,7 @@ internal sealed class ProgramAccountService {
     internal async Task<uint> SubmitSupportAsync(long? accountId, string? guestToken, uint reportId, ProgramSupportDraft? draft, string diagnostic, string requestKey, bool czech, CancellationToken cancellation) {
         // A submission without a draft needs a nonzero report id and a diagnostic text. In every
         // case the diagnostic is limited to 65,536 UTF-8 bytes.
-        if ((draft is null && (reportId == 0 || string.IsNullOrWhiteSpace(diagnostic))) || Encoding.UTF8.GetByteCount(diagnostic) > 65_536) throw new ProgramAccountException("diagnostic_invalid", false);
+        if ((draft is null && (reportId == 0 || string.IsNullOrWhiteSpace(diagnostic))) || Encoding.UTF8.GetByteCount(diagnostic) > ProgramDiagnostics.SendBytes) throw new ProgramAccountException("diagnostic_invalid", false);
         JsonElement response = await SupportPostAsync<JsonElement>("support_submit", accountId, guestToken, new { version = Version, accountId, guest = guestToken != null, locale = czech ? "cs" : "en", reportId, isDraft = draft is not null, category = draft?.Category, title = draft?.Title, description = draft?.Description, diagnostic, requestKey }, cancellation);
         // A new draft can return a new report id. Without a draft, the returned id must match the
         // one that was sent.
@@ -224,16 +224,16 @@ internal sealed class ProgramAccountService {
             using HttpRequestMessage request = new(HttpMethod.Post, new Uri(Endpoint, action));
             request.Content = JsonContent.Create(body);
             request.Headers.Add("X-CalreTra-Client", "windows");
-            request.Headers.UserAgent.ParseAdd("CalreTra-" + "program/" + Version);
+            request.Headers.UserAgent.ParseAdd("CalreTra-program/" + Version);
             if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using HttpResponseMessage response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
             // A 401 is mapped to "invalid_token" before the body is read. RefreshAsync and
             // CheckGameAccessAsync treat that code as a signal to clear the stored token.
             if (response.StatusCode == HttpStatusCode.Unauthorized) throw new ProgramAccountException("invalid_token", false);
-            // Responses are buffered with a size cap before reading: 1,024 × 1,024 = 1,048,576
-            // bytes for the ticket list and 128 × 1,024 = 131,072 bytes for every other action. A
-            // larger body makes the load fail instead of being read whole.
-            await response.Content.LoadIntoBufferAsync((long)(action == "support_tickets" ? 1_024 : 128) * 1_024, cancellation);
+            // Responses are buffered with a size cap before reading: 1 MiB for the ticket list and
+            // 128 KiB for every other action. A larger body makes the load fail instead of being
+            // read whole.
+            await response.Content.LoadIntoBufferAsync((action == "support_tickets" ? 1_024 : 128) * 1_024, cancellation);
             string raw = await response.Content.ReadAsStringAsync(cancellation);
             if (!response.IsSuccessStatusCode) {
                 ProgramAccountDiagnostics.Record(action, "HTTP", (int)response.StatusCode);

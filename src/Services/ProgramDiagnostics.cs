@@ -62,8 +62,7 @@ internal static class ProgramDiagnostics
             using var file = new FileStream(path, FileMode.Open,
                 FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete,
                 4096, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            // Only the last 512 KiB is read, so a 2 MiB log starts at offset 1,572,864 and earlier
-            // lines are never seen.
+            // Only the last 512 KiB is read; earlier lines are never seen.
             var offset = Math.Max(0L, file.Length - ReadBytes);
             file.Seek(offset, SeekOrigin.Begin);
             var bytes = new byte[ReadBytes];
@@ -102,9 +101,9 @@ internal static class ProgramDiagnostics
             var version = Field(item, "version");
             if (stage is null || !Identifier.IsMatch(stage) || version is null
                 || !VersionNumber.IsMatch(version)) return null;
-            var detail = Field(item, "hresult");
+            var hresult = Field(item, "hresult");
             return $"{utc} | Program {version} | {stage}"
-                + (detail is not null && HResult.IsMatch(detail) ? " | " + detail : "");
+                + (hresult is not null && HResult.IsMatch(hresult) ? " | " + hresult : "");
         }
         catch (JsonException) { return null; }
     }

@@ -172,8 +172,8 @@ internal sealed class ProgramUpdateService
             var item = new ChunkedDownloader.Item(feed.Download, staged, feed.Size, feed.Sha256,
                 delta => progress?.Report(new UpdateDownloadProgress(Interlocked.Add(ref received, delta), feed.Size)));
             await new ChunkedDownloader(_http, Connections).DownloadAsync([item], cancellation);
-            var file = FileVersionInfo.GetVersionInfo(staged);
-            if (new Version(file.FileMajorPart, file.FileMinorPart, file.FileBuildPart) != feed.ParsedVersion)
+            var version = FileVersionInfo.GetVersionInfo(staged);
+            if (new Version(version.FileMajorPart, version.FileMinorPart, version.FileBuildPart) != feed.ParsedVersion)
             {
                 File.Delete(staged);
                 throw new InvalidDataException(Loc.FormatText("UpdateWrongVersion", feed.Version));

@@ -5,12 +5,12 @@ using System.Text.Json.Serialization;
 namespace CalreTra.App.Services;
 
 /// <summary>
-/// GarteDex-owned update state — <c>state.json</c> (SDD §3.1, INV-14). The Government's
-/// <c>current.json</c> schema is unchanged; this file records the last failed update (its own
-/// failure reason — never the Government's rollback-primitive result) and one-shot completion flag.
+/// GarteDex-owned update state — <c>state.json</c>. The applier's <c>current.json</c> schema is
+/// unchanged; this file records the last failed update (its own failure reason — never the
+/// applier's rollback-primitive result) and one-shot completion flag.
 /// </summary>
 /// <param name="Other">
-/// Unrecognised JSON fields round-tripped untouched on every write (FR-34): a future GarteDex
+/// Unrecognised JSON fields round-tripped untouched on every write: a future GarteDex
 /// version's additions are not deleted by an older build.
 /// </param>
 internal sealed record ProgramUpdateState(
@@ -45,7 +45,7 @@ internal sealed record ProgramUpdateState(
         {
             // Any read failure, including malformed JSON, yields the empty default state rather
             // than surfacing an error.
-            return new ProgramUpdateState(); // unreadable state is absent state (INV-11)
+            return new ProgramUpdateState();
         }
     }
 
