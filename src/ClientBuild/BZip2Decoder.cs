@@ -103,9 +103,9 @@ internal static class BZip2Decoder
             int low = lengths.Min(), high = lengths.Max();
             minimum[table] = low;
             var codes = new List<int>();
-            for (int bits_length = low; bits_length <= high; ++bits_length)
+            for (int codeLength = low; codeLength <= high; ++codeLength)
                 for (int i = 0; i < alphabet; ++i)
-                    if (lengths[i] == bits_length) codes.Add(i);
+                    if (lengths[i] == codeLength) codes.Add(i);
             permute[table] = codes.ToArray();
 
             var sentinel = new int[high + 2];
@@ -129,17 +129,17 @@ internal static class BZip2Decoder
 
         var mtf = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
         var tally = new int[256];
-        int sum = 0, light = -1, life = 0, active = 0, power = 0;
+        int blockLength = 0, selector = -1, selectorLeft = 0, runWeight = 0, runLength = 0;
         while (true)
         {
-            if (life == 0)
+            if (selectorLeft == 0)
             {
-                if (++light >= selectors) throw new InvalidDataException("Damaged bzip2 block.");
+                if (++selector >= selectors) throw new InvalidDataException("Damaged bzip2 block.");
                 // Each selector covers 50 symbols before the next table is picked.
-                life = 50;
+                selectorLeft = 50;
             }
-            --life;
-            int tableIndex = selection[light], length = minimum[tableIndex];
+            --selectorLeft;
+            int tableIndex = selection[selector], length = minimum[tableIndex];
             int coded = bits.Read(length);
             while (coded > limit[tableIndex][length])
             {
@@ -150,21 +150,20 @@ internal static class BZip2Decoder
 
             if (symbol <= 1)
             {
-                if (active == 0) { active = 1; power = 0; }
-                // Run symbols count in bijective base two: the first gives 1 or 2, the next 2 or
-                // 4, so "1,1" gives 1+2 = 3 copies.
-                power += (symbol + 1) * active;
-                active <<= 1;
+                if (runWeight == 0) { runWeight = 1; runLength = 0; }
+                // Run symbols count in bijective base two: the first gives 1 or 2, the next 2 or 4.
+                runLength += (symbol + 1) * runWeight;
+                runWeight <<= 1;
                 continue;
             }
-            if (active != 0)
+            if (runWeight != 0)
             {
                 byte literal = symbols[mtf[0]];
                 // A run that would overflow the block buffer is refused before it is written.
-                if (sum + power > tt.Length) throw new InvalidDataException("Damaged bzip2 block.");
-                tally[literal] += power;
-                while (power-- > 0) tt[sum++] = literal;
-                active = 0;
+                if (blockLength + runLength > tt.Length) throw new InvalidDataException("Damaged bzip2 block.");
+                tally[literal] += runLength;
+                while (runLength-- > 0) tt[blockLength++] = literal;
+                runWeight = 0;
             }
             if (symbol == alphabet - 1) break;
 
@@ -172,21 +171,21 @@ internal static class BZip2Decoder
             byte moved = mtf[slot];
             while (slot > 0) { mtf[slot] = mtf[slot - 1]; --slot; }
             mtf[0] = moved;
-            if (sum >= tt.Length) throw new InvalidDataException("Damaged bzip2 block.");
+            if (blockLength >= tt.Length) throw new InvalidDataException("Damaged bzip2 block.");
             ++tally[symbols[moved]];
-            tt[sum++] = symbols[moved];
+            tt[blockLength++] = symbols[moved];
         }
-        if (origin >= sum) throw new InvalidDataException("Damaged bzip2 block.");
+        if (origin >= blockLength) throw new InvalidDataException("Damaged bzip2 block.");
 
         // Rebuild the transformed text into its original order.
         var offsets = new int[257];
         for (int i = 0; i < 256; ++i) offsets[i + 1] = offsets[i] + tally[i];
         // Each byte's next position is kept in the upper bits of its slot, with the byte itself in
         // the lowest eight bits.
-        for (int i = 0; i < sum; ++i) tt[offsets[tt[i] & 0xFF]++] |= i << 8;
+        for (int i = 0; i < blockLength; ++i) tt[offsets[tt[i] & 0xFF]++] |= i << 8;
 
         int next = tt[origin] >> 8, previous = -1, same = 0;
-        for (int i = 0; i < sum; ++i)
+        for (int i = 0; i < blockLength; ++i)
         {
             int link = tt[next];
             byte value = (byte)link;

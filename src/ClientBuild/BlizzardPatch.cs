@@ -130,11 +130,11 @@ internal sealed partial class BlizzardPatch : IDisposable
             throw new InvalidDataException("The update for " + name + " is damaged.");
         var output = new byte[length];
         // The input position starts just past the header.
-        int input = 4, output_position = 0;
+        int input = 4, outputPosition = 0;
 
         // A byte with its top bit set is followed by that many bytes copied as they are;
         // otherwise that many bytes of the output are left as zero.
-        while (output_position < output.Length && input < packed.Length)
+        while (outputPosition < output.Length && input < packed.Length)
         {
             var bits = packed[input++];
             // The low seven bits hold one less than the run, so a run is 1 to 128 bytes; 0x85
@@ -145,16 +145,16 @@ internal sealed partial class BlizzardPatch : IDisposable
             {
                 // A copy is cut short at the end of either buffer, so short input leaves the rest
                 // of the output as zero rather than failing.
-                count = Math.Min(count, Math.Min(output.Length - output_position, packed.Length - input));
-                packed.AsSpan(input, count).CopyTo(output.AsSpan(output_position));
+                count = Math.Min(count, Math.Min(output.Length - outputPosition, packed.Length - input));
+                packed.AsSpan(input, count).CopyTo(output.AsSpan(outputPosition));
                 input += count;
             }
             else
             {
-                count = Math.Min(count, output.Length - output_position);
+                count = Math.Min(count, output.Length - outputPosition);
             }
 
-            output_position += count;
+            outputPosition += count;
         }
 
         return output;
@@ -179,10 +179,10 @@ internal sealed partial class BlizzardPatch : IDisposable
         int control = 32, controlEnd = 32 + (int)controlSize;
         int data = controlEnd, dataEnd = controlEnd + (int)diffSize;
         int extra = dataEnd;
-        long old_position = 0;
-        int output_position = 0;
+        long oldPosition = 0;
+        int outputPosition = 0;
 
-        while (output_position < output.Length)
+        while (outputPosition < output.Length)
         {
             if (control == controlEnd)
                 throw new InvalidDataException("The update for " + name + " ends early.");
@@ -193,20 +193,20 @@ internal sealed partial class BlizzardPatch : IDisposable
 
             // The diff block's bytes are added to the old file's bytes at the same place; where
             // the old file has run out they are taken as they are.
-            if (add > output.Length - output_position || add > dataEnd - data)
+            if (add > output.Length - outputPosition || add > dataEnd - data)
                 throw new InvalidDataException("The update for " + name + " is damaged.");
-            for (int i = 0; i < add; i++, old_position++)
-                output[output_position++] = (byte)(diff[data++] + (old_position >= 0 && old_position < old.Length ? old[old_position] : 0));
+            for (int i = 0; i < add; i++, oldPosition++)
+                output[outputPosition++] = (byte)(diff[data++] + (oldPosition >= 0 && oldPosition < old.Length ? old[oldPosition] : 0));
 
             // Then the extra block's bytes are copied as they are.
-            if (copy > output.Length - output_position || copy > diff.Length - extra)
+            if (copy > output.Length - outputPosition || copy > diff.Length - extra)
                 throw new InvalidDataException("The update for " + name + " is damaged.");
-            diff.AsSpan(extra, (int)copy).CopyTo(output.AsSpan(output_position));
+            diff.AsSpan(extra, (int)copy).CopyTo(output.AsSpan(outputPosition));
             extra += (int)copy;
-            output_position += (int)copy;
+            outputPosition += (int)copy;
 
             // The top bit of the seek is its sign, so 0x80000003 moves back three bytes.
-            old_position += (seek & 0x80000000) != 0 ? -(long)(seek & 0x7FFFFFFF) : seek;
+            oldPosition += (seek & 0x80000000) != 0 ? -(long)(seek & 0x7FFFFFFF) : seek;
         }
 
         return output;

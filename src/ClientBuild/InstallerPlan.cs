@@ -34,7 +34,7 @@ internal static partial class InstallerPlan
         var conditions = new HashSet<string>(StringComparer.Ordinal)
         {
             "Win32", "FullInstallLK",
-            "install-" + locale, "FullInstallLK-install-" + locale, "Primary-" + "install-" + locale,
+            "install-" + locale, "FullInstallLK-install-" + locale, "Primary-install-" + locale,
         };
         var symbols = new Dictionary<string, string>(StringComparer.Ordinal)
         {

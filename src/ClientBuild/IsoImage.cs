@@ -62,33 +62,33 @@ internal sealed class IsoImage
     {
         // Caps recursion so a directory pointing back to itself cannot run forever.
         if (depth > 16) throw new InvalidDataException("The disc image directory tree is too deep.");
-        var sector = new byte[size];
-        stream.Position = extent * (long)SectorSize;
-        stream.ReadExactly(sector);
+        var directory = new byte[size];
+        stream.Position = extent * SectorSize;
+        stream.ReadExactly(directory);
         int offset = 0;
-        while (offset < sector.Length)
+        while (offset < directory.Length)
         {
-            int length = sector[offset];
+            int length = directory[offset];
             if (length == 0)
             {
-                // Records never cross a sector, so a zero length byte means padding up to the next
-                // 2048 boundary; from 100 this jumps to 2048.
+                // Records never cross a directory, so a zero length byte means padding up to the next
+                // 2048 boundary.
                 offset = offset / SectorSize * SectorSize + SectorSize;
                 continue;
             }
-            if (offset + length > sector.Length || length < 34)
+            if (offset + length > directory.Length || length < 34)
                 throw new InvalidDataException("The disc image directory is damaged.");
-            long recordExtent = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(offset + 2));
-            uint recordSize = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(offset + 10));
-            byte flags = sector[offset + 25];
-            int nameLength = sector[offset + 32];
-            var name = sector.AsSpan(offset + 33, nameLength);
+            long recordExtent = BinaryPrimitives.ReadUInt32LittleEndian(directory.AsSpan(offset + 2));
+            uint recordSize = BinaryPrimitives.ReadUInt32LittleEndian(directory.AsSpan(offset + 10));
+            byte flags = directory[offset + 25];
+            int nameLength = directory[offset + 32];
+            var name = directory.AsSpan(offset + 33, nameLength);
             offset += length;
             // Names 0 and 1 are the self and parent entries.
             if (nameLength == 1 && name[0] <= 1) continue;
             string text = joliet ? Encoding.BigEndianUnicode.GetString(name) : Encoding.Latin1.GetString(name);
-            int version = text.IndexOf(';');
-            if (version >= 0) text = text[..version];
+            int semicolon = text.IndexOf(';');
+            if (semicolon >= 0) text = text[..semicolon];
             // Primary-volume names may end in a dot when they have no extension, as in
             // "README.;1".
             if (!joliet) text = text.TrimEnd('.');
@@ -103,7 +103,7 @@ internal sealed class IsoImage
                 // when each piece starts where the last ended.
                 if (existing.Offset + existing.Length != recordExtent * SectorSize)
                     throw new InvalidDataException(child + " is fragmented on the disc image.");
-                _files[child] = (existing.Offset, existing.Length + (long)recordSize);
+                _files[child] = (existing.Offset, existing.Length + recordSize);
             }
             else
             {

@@ -170,8 +170,7 @@ internal sealed class LzmaDecoder
         int slot = BitTree(_range, _posSlots, Math.Min(length, 3) << 6, 6);
         if (slot < 4) return (uint)slot;
         int directBits = (slot >> 1) - 1;
-        // Slots 4 and up give the top two bits of the distance; slot 9 has 3 direct bits and a
-        // base of 3 << 3 = 24.
+        // Slots 4 and up give the top two bits of the distance.
         uint distance = (uint)((2 | (slot & 1)) << directBits);
         if (slot < 14)
             return distance + (uint)ReverseBitTree(_range, _posDecoders, (int)distance - slot, directBits);

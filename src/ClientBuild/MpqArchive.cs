@@ -244,7 +244,7 @@ internal sealed class MpqArchive : IDisposable
     {
         int count = _hashTable.Length / 4;
         if (count == 0) return -1;
-        uint a = Hash(name, 1), b = Hash(name, 2);
+        uint hashA = Hash(name, 1), hashB = Hash(name, 2);
         int found = -1;
         int slot = (int)(Hash(name, 0) % (uint)count);
         for (int step = 0; step < count; step++, slot = (slot + 1) % count)
@@ -252,7 +252,7 @@ internal sealed class MpqArchive : IDisposable
             uint block = _hashTable[slot * 4 + 3];
             // An empty slot ends the chain; a deleted one is passed over.
             if (block == uint.MaxValue) break;
-            if (block == 0xFFFFFFFE || _hashTable[slot * 4] != a || _hashTable[slot * 4 + 1] != b) continue;
+            if (block == 0xFFFFFFFE || _hashTable[slot * 4] != hashA || _hashTable[slot * 4 + 1] != hashB) continue;
             if (block >= _blocks.Length) continue;
             uint flags = _blocks[block].Flags;
             if ((flags & Exists) == 0 || (flags & DeleteMarker) != 0) continue;

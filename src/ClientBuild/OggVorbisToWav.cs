@@ -160,9 +160,9 @@ internal sealed class VorbisCodebook
         double mantissa = value & 0x1FFFFF;
         int exponent = (int)((value & 0x7FE00000L) >> 21);
         if (value < 0) mantissa = -mantissa;
-        const int halfSampleBits = -20;
+        const int mantissaShift = -20;
         const int bias = 768;
-        return (float)Math.ScaleB(mantissa, exponent + halfSampleBits - bias);
+        return (float)Math.ScaleB(mantissa, exponent + mantissaShift - bias);
     }
 
     private static int Maptype1QuantValues(int entries, int dimensions)
@@ -287,9 +287,9 @@ internal sealed class VorbisCodebook
         for (int index = 0; index < used; index++) result._codes[inverse[index]] = codes[index];
         result._values = Unquantize(mapType, entries, dimensions, codebookLengths, values, minimum, delta, sequence, used, inverse);
         result._entryIndex = new int[used]; result._codeLengths = new int[used];
-        for (int index = 0, used_index = 0; index < entries; index++)
+        for (int index = 0, usedIndex = 0; index < entries; index++)
             if ((codebookLengths[index] <= 0 ? 0 : codebookLengths[index]) != 0)
-            { result._entryIndex[inverse[used_index]] = index; result._codeLengths[inverse[used_index++]] = codebookLengths[index]; }
+            { result._entryIndex[inverse[usedIndex]] = index; result._codeLengths[inverse[usedIndex++]] = codebookLengths[index]; }
 
         result._firstTableBits = Math.Clamp(ILog((uint)used) - 4, 5, 8);
         int firstTableSize = 1 << result._firstTableBits;
@@ -332,7 +332,7 @@ internal sealed class VorbisCodebook
         float min = UnpackFloat32(minimum), deltaFloat = UnpackFloat32(delta);
         var values = new float[used * dimensions];
         int quant = mapType == 1 ? Maptype1QuantValues(entries, dimensions) : 0;
-        for (int index = 0, used_number = 0; index < entries; index++)
+        for (int index = 0, usedIndex = 0; index < entries; index++)
         {
             if (lengths[index] == 0) continue;
             float last = 0; int divisor = 1;
@@ -342,10 +342,10 @@ internal sealed class VorbisCodebook
                 float value = quantized[offset];
                 value = (float)(Math.Abs((double)value) * deltaFloat + min + last);
                 if (sequence != 0) last = value;
-                values[sparseMap[used_number] * dimensions + column] = value;
+                values[sparseMap[usedIndex] * dimensions + column] = value;
                 divisor *= quant;
             }
-            used_number++;
+            usedIndex++;
         }
         return values;
     }

@@ -38,35 +38,35 @@ internal sealed class VorbisFloor1
     {
         var floor = new VorbisFloor1();
         var maxClass = -1;
-        floor._partitions = (int)bits.Read(5);
+        floor._partitions = bits.Read(5);
         for (var partition = 0; partition < floor._partitions; partition++)
         {
-            floor._partitionClass[partition] = (int)bits.Read(4);
+            floor._partitionClass[partition] = bits.Read(4);
             maxClass = Math.Max(maxClass, floor._partitionClass[partition]);
         }
 
         for (var current = 0; current <= maxClass; current++)
         {
-            floor._classDimensions[current] = (int)bits.Read(3) + 1;
-            floor._classSubclasses[current] = (int)bits.Read(2);
+            floor._classDimensions[current] = bits.Read(3) + 1;
+            floor._classSubclasses[current] = bits.Read(2);
             if (floor._classSubclasses[current] < 0) throw new InvalidDataException("Vorbis floor is truncated.");
 
             if (floor._classSubclasses[current] > 0)
-                floor._classBook[current] = (int)bits.Read(8);
+                floor._classBook[current] = bits.Read(8);
             if (floor._classBook[current] < 0 || floor._classBook[current] >= books)
                 throw new InvalidDataException("Vorbis floor uses a missing codebook.");
 
             for (var sub = 0; sub < 1 << floor._classSubclasses[current]; sub++)
             {
-                floor._classSubbooks[current][sub] = (int)bits.Read(8) - 1;
+                floor._classSubbooks[current][sub] = bits.Read(8) - 1;
                 if (floor._classSubbooks[current][sub] < -1 ||
                     floor._classSubbooks[current][sub] >= books)
                     throw new InvalidDataException("Vorbis floor uses a missing codebook.");
             }
         }
 
-        floor._multiplier = (int)bits.Read(2) + 1;
-        var rangeBits = (int)bits.Read(4);
+        floor._multiplier = bits.Read(2) + 1;
+        var rangeBits = bits.Read(4);
         var count = 0;
         var position = 0;
         for (var partition = 0; partition < floor._partitions; partition++)
@@ -76,7 +76,7 @@ internal sealed class VorbisFloor1
                 throw new InvalidDataException("Vorbis floor has too many posts.");
             for (; position < count; position++)
             {
-                var post = (int)bits.Read(rangeBits);
+                var post = bits.Read(rangeBits);
                 floor._posts[position + 2] = post;
                 if (post < 0 || post >= 1 << rangeBits) throw new InvalidDataException("Vorbis floor is truncated.");
             }
@@ -172,8 +172,8 @@ internal sealed class VorbisFloor1
     {
         if (bits.Read(1) != 1) return null;
         var fit = new int[_postCount];
-        fit[0] = (int)bits.Read(ILog((uint)(_range - 1)));
-        fit[1] = (int)bits.Read(ILog((uint)(_range - 1)));
+        fit[0] = bits.Read(ILog((uint)(_range - 1)));
+        fit[1] = bits.Read(ILog((uint)(_range - 1)));
 
         var offset = 2;
         for (var partition = 0; partition < _partitions; partition++)

@@ -34,14 +34,14 @@ internal sealed class VorbisMapping
         int residues)
     {
         var mapping = new VorbisMapping();
-        if (bits.Read(1) != 0) mapping.Submaps = (int)bits.Read(4) + 1;
+        if (bits.Read(1) != 0) mapping.Submaps = bits.Read(4) + 1;
         if (bits.Read(1) != 0)
         {
-            mapping.CouplingSteps = (int)bits.Read(8) + 1;
+            mapping.CouplingSteps = bits.Read(8) + 1;
             for (var i = 0; i < mapping.CouplingSteps; i++)
             {
-                var magnitude = mapping.Magnitude[i] = (int)bits.Read(ILogMinusOne((uint)channels));
-                var angle = mapping.Angle[i] = (int)bits.Read(ILogMinusOne((uint)channels));
+                var magnitude = mapping.Magnitude[i] = bits.Read(ILogMinusOne((uint)channels));
+                var angle = mapping.Angle[i] = bits.Read(ILogMinusOne((uint)channels));
                 if (magnitude < 0 || angle < 0 || magnitude == angle || magnitude >= channels || angle >= channels)
                     throw new InvalidDataException("Vorbis channel coupling is invalid.");
             }
@@ -52,7 +52,7 @@ internal sealed class VorbisMapping
         {
             for (var channel = 0; channel < channels; channel++)
             {
-                mapping.ChannelSubmap[channel] = (int)bits.Read(4);
+                mapping.ChannelSubmap[channel] = bits.Read(4);
                 if (mapping.ChannelSubmap[channel] >= mapping.Submaps)
                     throw new InvalidDataException("Vorbis mapping is invalid.");
             }
@@ -61,8 +61,8 @@ internal sealed class VorbisMapping
         for (var submap = 0; submap < mapping.Submaps; submap++)
         {
             bits.Read(8);
-            mapping.FloorSubmap[submap] = (int)bits.Read(8);
-            mapping.ResidueSubmap[submap] = (int)bits.Read(8);
+            mapping.FloorSubmap[submap] = bits.Read(8);
+            mapping.ResidueSubmap[submap] = bits.Read(8);
             if (mapping.FloorSubmap[submap] >= floors || mapping.ResidueSubmap[submap] >= residues)
                 throw new InvalidDataException("Vorbis mapping is invalid.");
         }

@@ -44,48 +44,48 @@ internal sealed class VorbisResidue
 
     public static VorbisResidue Unpack(int type, VorbisBits bits, VorbisCodebook[] books)
     {
-        var r = new VorbisResidue(type);
-        r._begin = (int)bits.Read(24);
-        r._end = (int)bits.Read(24);
-        r._grouping = (int)bits.Read(24) + 1;
-        var classifications = (int)bits.Read(6) + 1;
-        var classifier = (int)bits.Read(8);
+        var residue = new VorbisResidue(type);
+        residue._begin = bits.Read(24);
+        residue._end = bits.Read(24);
+        residue._grouping = bits.Read(24) + 1;
+        var classifications = bits.Read(6) + 1;
+        var classifier = bits.Read(8);
         var used = 0;
         for (var i = 0; i < classifications; i++)
         {
-            var low = (int)bits.Read(3);
-            var high = bits.Read(1) != 0 ? (int)bits.Read(5) : 0;
-            r._cascade[i] = (high << 3) | low;
-            used += System.Numerics.BitOperations.PopCount((uint)r._cascade[i]);
+            var low = bits.Read(3);
+            var high = bits.Read(1) != 0 ? bits.Read(5) : 0;
+            residue._cascade[i] = (high << 3) | low;
+            used += System.Numerics.BitOperations.PopCount((uint)residue._cascade[i]);
         }
 
         var stageBooks = new int[used];
         for (var i = 0; i < used; i++)
-            stageBooks[i] = (int)bits.Read(8);
+            stageBooks[i] = bits.Read(8);
 
         if (classifier < 0 || classifier >= books.Length ||
             stageBooks.Any(book => book < 0 || book >= books.Length))
             throw new InvalidDataException("Vorbis residue uses a missing codebook.");
 
-        r._classBook = books[classifier];
-        var dimensions = r._classBook.Dimensions;
+        residue._classBook = books[classifier];
+        var dimensions = residue._classBook.Dimensions;
         if (dimensions < 1)
             throw new InvalidDataException("Vorbis residue classbook is invalid.");
-        r._stageBooks = new VorbisCodebook[classifications][];
+        residue._stageBooks = new VorbisCodebook[classifications][];
         var offset = 0;
         for (var i = 0; i < classifications; i++)
         {
-            var stages = ILog((uint)r._cascade[i]);
-            r._stageBooks[i] = new VorbisCodebook[stages];
-            r._stages = Math.Max(r._stages, stages);
+            var stages = ILog((uint)residue._cascade[i]);
+            residue._stageBooks[i] = new VorbisCodebook[stages];
+            residue._stages = Math.Max(residue._stages, stages);
             for (var s = 0; s < stages; s++)
             {
-                if ((r._cascade[i] & (1 << s)) != 0)
-                    r._stageBooks[i][s] = books[stageBooks[offset++]];
+                if ((residue._cascade[i] & (1 << s)) != 0)
+                    residue._stageBooks[i][s] = books[stageBooks[offset++]];
             }
         }
 
-        return r;
+        return residue;
     }
 
     public void Decode(VorbisBits bits, int blockSize, float[][] vectors, bool[] nonZero, int channels)
@@ -117,7 +117,7 @@ internal sealed class VorbisResidue
         for (var stage = 0; stage < _stages; stage++)
         {
             var partition = 0;
-            var passmark = 0;
+            var word = 0;
             while (partition < partitions)
             {
                 if (stage == 0)
@@ -128,7 +128,7 @@ internal sealed class VorbisResidue
                         if (code == -1) return;
                         var digits = ClassDigits(code, dimensions);
                         if (digits is null) return;
-                        classifications[channel][passmark] = digits;
+                        classifications[channel][word] = digits;
                     }
                 }
 
@@ -136,7 +136,7 @@ internal sealed class VorbisResidue
                 {
                     for (var channel = 0; channel < channels; channel++)
                     {
-                        var vqclass = classifications[channel][passmark][group];
+                        var vqclass = classifications[channel][word][group];
                         if ((_cascade[vqclass] & (1 << stage)) == 0) continue;
                         var book = _stageBooks[vqclass][stage];
                         if (book is null) continue;
@@ -148,7 +148,7 @@ internal sealed class VorbisResidue
                     }
                 }
 
-                passmark++;
+                word++;
             }
         }
     }
@@ -171,7 +171,7 @@ internal sealed class VorbisResidue
         for (var stage = 0; stage < _stages; stage++)
         {
             var partition = 0;
-            var passmark = 0;
+            var word = 0;
             while (partition < partitions)
             {
                 if (stage == 0)
@@ -184,12 +184,12 @@ internal sealed class VorbisResidue
                     if (digits is null)
                         return;
 
-                    classifications[passmark] = digits;
+                    classifications[word] = digits;
                 }
 
                 for (var group = 0; group < dimensions && partition < partitions; group++, partition++)
                 {
-                    var vqclass = classifications[passmark][group];
+                    var vqclass = classifications[word][group];
                     if ((_cascade[vqclass] & (1 << stage)) == 0)
                         continue;
 
@@ -206,7 +206,7 @@ internal sealed class VorbisResidue
                     }
                 }
 
-                passmark++;
+                word++;
             }
         }
     }
