@@ -25,8 +25,8 @@ public static class ActionContent
 public sealed class CardContentHeightConverter : System.Windows.Data.IValueConverter
 {
     /// <summary>
-    /// Subtracts a fixed 63 from the incoming height and never goes below zero; a height of 200
-    /// gives 137, a height of 40 gives 0, and any non-double input gives 0.
+    /// Subtracts a fixed 63 from the incoming height and never goes below zero, and any non-double
+    /// input gives 0.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
         value is double h ? Math.Max(h - 63, 0) : 0;
@@ -124,8 +124,8 @@ public sealed class CountdownProgress : ProgressBar
         if (w < 8 || h < 4) return;
 
         const double cornerRadius = 4;
-        // Value is read as a percentage whatever Minimum and Maximum are; 40 gives a ratio of 0.4
-        // and anything above 100 is clamped to 1.
+        // Value is read as a percentage whatever Minimum and Maximum are; anything above 100 is
+        // clamped to 1.
         double ratio = Math.Clamp(Value / 100, 0, 1);
         bool complete = Value >= 100;
 
@@ -163,12 +163,10 @@ public sealed class CountdownProgress : ProgressBar
             // confined to the fill by its own clip.
             if (Animate)
             {
-                // Elapsed 9 s gives 9 % 4 = 1, so phase 0.25.
                 double phase = (_clock.Elapsed.TotalSeconds % 4) / 4; // 4s loop, 0..1
                 double bandW = 28;
                 // The band starts one band width left of the fill and ends one band width past it,
-                // so it enters and leaves fully; with fillW 100 and phase 0.25 it sits at x = 2 -
-                // 28 + 0.25 * 156 = 13.
+                // so it enters and leaves fully.
                 double shine = inner.X - bandW + phase * (fillW + 2 * bandW);
                 drawing.PushClip(new RectangleGeometry(fill));
                 drawing.PushOpacity(0.35);

@@ -26,7 +26,7 @@ internal sealed class GameFileStatusPanel : Border
     internal LuminousProgress Progress { get; } = new() { Height = 6, Margin = new(0, 12, 0, 0), Visibility = Visibility.Collapsed };
 
     internal GameFileState State { get; private set; } = GameFileState.Unchecked;
-    internal string Summary => count.Text;
+    internal string Counter => count.Text;
     internal string Description => description.Text;
     internal string Heading => heading.Text;
 
@@ -74,8 +74,7 @@ internal sealed class GameFileStatusPanel : Border
                 new(action.FontFamily, action.FontStyle, action.FontWeight, action.FontStretch),
                 action.FontSize, action.Foreground, VisualTreeHelper.GetDpi(this).PixelsPerDip);
             action.MinWidth = narrow ? 108 : 150;
-            // Text width plus both paddings plus 2 px for the border, never below MinWidth; 120.3
-            // px text with wide padding gives 121 + 28 + 2 = 151.
+            // Text width plus both paddings plus 2 px for the border, never below MinWidth.
             action.Width = Math.Max(action.MinWidth, Math.Ceiling(text.WidthIncludingTrailingWhitespace) + action.Padding.Left + action.Padding.Right + 2);
         }
         return base.MeasureOverride(constraint);
@@ -128,7 +127,7 @@ internal sealed class GameFileStatusPanel : Border
         bool inProgress = state is GameFileState.Checking or GameFileState.Repairing;
         Progress.Visibility = inProgress ? Visibility.Visible : Visibility.Collapsed;
         // The help text joins message and counter with a space even when either one is empty.
-        AutomationProperties.SetName(this, heading.Text); AutomationProperties.SetHelpText(this, message + " " + Summary);
+        AutomationProperties.SetName(this, heading.Text); AutomationProperties.SetHelpText(this, message + " " + Counter);
     }
 }
 

@@ -42,7 +42,7 @@ internal sealed class InlineAlert : Border
         {
             Icon = IconChar.TriangleExclamation,
             FontSize = 17,
-            Foreground = Color("#FFAA8D"),
+            Foreground = Brush("#FFAA8D"),
             Margin = new Thickness(0, 2, 9, 0),
             VerticalAlignment = VerticalAlignment.Top
         };
@@ -54,7 +54,7 @@ internal sealed class InlineAlert : Border
         SetBinding(VisibilityProperty, new System.Windows.Data.Binding("Visibility") { Source = text });
     }
 
-    private static Media.SolidColorBrush Color(string value) =>
+    private static Media.SolidColorBrush Brush(string value) =>
         (Media.SolidColorBrush)new Media.BrushConverter().ConvertFromString(value)!;
     /// <summary>
     /// A wrapped text counts as an error only while its frame has a border; a cleared alert keeps
@@ -92,14 +92,14 @@ internal sealed class InlineAlert : Border
             text.SetValue(FrameProperty, alert);
             parent.Children.Insert(index, alert);
         }
-        alert.Background = error ? Color("#321B16") : Media.Brushes.Transparent;
-        alert.BorderBrush = error ? Color("#BC6953") : Media.Brushes.Transparent;
+        alert.Background = error ? Brush("#321B16") : Media.Brushes.Transparent;
+        alert.BorderBrush = error ? Brush("#BC6953") : Media.Brushes.Transparent;
         alert.BorderThickness = error ? new Thickness(2, 1, 1, 1) : new Thickness(0);
         alert.Padding = error ? new Thickness(12, 10, 12, 10) : new Thickness(0);
         alert.icon.Visibility = error ? Visibility.Visible : Visibility.Collapsed;
         alert.text.FontWeight = error ? FontWeights.SemiBold : FontWeights.Normal;
         // At least 13 pt while in error, but never smaller than the text's own size.
         alert.text.FontSize = error ? Math.Max(13, alert.normalSize) : alert.normalSize;
-        alert.text.Foreground = error ? Color("#FFD0C3") : alert.normalForeground;
+        alert.text.Foreground = error ? Brush("#FFD0C3") : alert.normalForeground;
     }
 }

@@ -95,21 +95,21 @@ public sealed class LuminousProgress : ProgressBar
         double stroke = compact ? 1 : 3;
         var track = new Rect(stroke, stroke, width - 2 * stroke, Math.Max(1, height - 2 * stroke));
         // A complete bar is always full. The range is treated as at least 1 to avoid dividing by
-        // zero. Example: Value 30 with Minimum 0 and Maximum 120 gives 0.25.
+        // zero.
         double ratio = Appearance == ProgressAppearance.Complete ? 1 : Math.Clamp((Value - Minimum) / Math.Max(1, Maximum - Minimum), 0, 1);
         double elapsed = _clock.Elapsed.TotalSeconds;
         // The "or" pattern applies to Appearance alone: Appearance is (Running or Verifying).
         bool waveform = IsIndeterminate && Appearance is ProgressAppearance.Running or ProgressAppearance.Verifying;
         // When the bar is indeterminate but not animating, time is fixed at 1.4 s, half of the 2.8
-        // s cycle. The chunk then sits at (W + 0.25W) * 0.5 - 0.25W = 0.375W, which centres it.
+        // s cycle, which centres the chunk.
         if (waveform && !_animation.IsEnabled) elapsed = 1.4;
         double chunk = waveform ? track.Width * .25 : track.Width * ratio;
         // The quarter-width chunk slides from fully left of the track (-chunk) to fully right
-        // (track.Width) every 2.8 s. Line 90 clips it to the track.
+        // (track.Width) every 2.8 s.
         double chunkStart = waveform ? (track.Width + chunk) * ((elapsed / 2.8) % 1) - chunk : 0;
         var exact = new Rect(track.Left + Math.Max(0, chunkStart), track.Top, Math.Max(0, Math.Min(track.Width, chunkStart + chunk) - Math.Max(0, chunkStart)), track.Height);
-        bool nativeNeeded = Appearance is ProgressAppearance.Running or ProgressAppearance.Complete or ProgressAppearance.Verifying;
-        if (!compact && nativeNeeded)
+        bool glowing = Appearance is ProgressAppearance.Running or ProgressAppearance.Complete or ProgressAppearance.Verifying;
+        if (!compact && glowing)
         {
             // The soft outer glow is drawn only for active or complete states, and only when there
             // is room outside the 3 px inset.
@@ -144,7 +144,7 @@ public sealed class LuminousProgress : ProgressBar
         drawing.Pop();
         // The bright head marker marks a moving edge, so complete, paused, waiting and error bars
         // do not get one.
-        if (!nativeNeeded || Appearance == ProgressAppearance.Complete) return;
+        if (!glowing || Appearance == ProgressAppearance.Complete) return;
         double headX = Math.Clamp(exact.Right, track.Left, track.Right);
         // The marker is at most 2 px wide and no wider than the fill, and it sits just inside the
         // fill's right edge.

@@ -22,8 +22,7 @@ public sealed class NewsCardsPanel : Panel
     public double DateFontSize => (double)GetValue(DateFontSizeProperty);
 
     /// <summary>
-    /// Cards share the height left after 7 px gaps. Example: 350 px over 3 cards gives (350 - 14) /
-    /// 3 = 112. With no children it returns the whole height.
+    /// Cards share the height left after 7 px gaps. With no children it returns the whole height.
     /// </summary>
     private double CardHeight(double height) => Math.Max(0, (height - Math.Max(0, InternalChildren.Count - 1) * 7) / Math.Max(1, InternalChildren.Count));
 
@@ -66,8 +65,7 @@ public sealed class NewsCardsPanel : Panel
         }
         Visit(this);
         // The summary is one point below the smallest title, floored to a quarter point and kept
-        // between 0.25 and 14. Example: title 12.6 gives 11.5, with a line height of ceil(16.1) =
-        // 17.
+        // between 0.25 and 14.
         double summarySize = Math.Clamp(Math.Floor((minimumTitle - 1) * 4) / 4, .25, 14);
         SetValue(SummaryFontSizeKey, summarySize);
         SetValue(SummaryLineHeightKey, Math.Ceiling(summarySize * 1.4));

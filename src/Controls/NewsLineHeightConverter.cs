@@ -10,10 +10,9 @@ public sealed class NewsLineHeightConverter : IMultiValueConverter
     {
         // Returns 0 if the inputs are missing or not doubles, or if the line height is not
         // positive.
-        if (values is not { Length: 2 } || values[0] is not double height || values[1] is not double rendered || rendered <= 0) return 0d;
+        if (values is not { Length: 2 } || values[0] is not double height || values[1] is not double lineHeight || lineHeight <= 0) return 0d;
         // The height snaps to whole lines, 0 to 2 of them, with 0.05 of slack for rounding.
-        // Example: 40 with 17-px lines gives 2 * 17 + 0.5 = 34.5.
-        return Math.Max(0, Math.Clamp(Math.Floor((height + .05) / rendered), 0, 2) * rendered + .5);
+        return Math.Max(0, Math.Clamp(Math.Floor((height + .05) / lineHeight), 0, 2) * lineHeight + .5);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object? parameter, CultureInfo culture) => throw new NotSupportedException();

@@ -36,7 +36,7 @@ internal sealed class ProgramAccountWindow : Window
     };
     private readonly Button gameCheckLink, gameRepairLink;
     private readonly TextBlock firstXp, firstNote, dailyXp, dailyNote;
-    private readonly Border first, daily;
+    private readonly Border firstCard, dailyCard;
     private readonly Button primary, secondary, accountLink, disconnectLink;
     private readonly StackPanel links = new()
     {
@@ -76,8 +76,7 @@ internal sealed class ProgramAccountWindow : Window
         // Core content remains fully visible on standard displays; the card stays
         // within the working area and scrolls only if Windows scaling is severe.
         SizeToContent = SizeToContent.Height;
-        // The window is at least 480 px tall even on small work areas. On a 1040 px work area the
-        // cap is 1010.
+        // The window is at least 480 px tall even on small work areas.
         MaxHeight = Math.Max(480, SystemParameters.WorkArea.Height - 30);
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         WindowStyle = WindowStyle.None;
@@ -145,10 +144,10 @@ internal sealed class ProgramAccountWindow : Window
         code.Visibility = Visibility.Collapsed;
         body.Children.Add(code);
 
-        first = Reward(IconChar.Gift, "+15 CP", out firstXp, out firstNote);
-        daily = Reward(IconChar.CalendarCheck, "+1 CP", out dailyXp, out dailyNote);
-        body.Children.Add(first);
-        body.Children.Add(daily);
+        firstCard = Reward(IconChar.Gift, "+15 CP", out firstXp, out firstNote);
+        dailyCard = Reward(IconChar.CalendarCheck, "+1 CP", out dailyXp, out dailyNote);
+        body.Children.Add(firstCard);
+        body.Children.Add(dailyCard);
         rule.Margin = new Thickness(0, 2, 0, 16);
         body.Children.Add(rule);
         status.Margin = new Thickness(0, 0, 0, 12);
@@ -233,13 +232,12 @@ internal sealed class ProgramAccountWindow : Window
         copy.Children.Add(Text("", 14, "#E8DABC"));
         note = Text("", 12, "#B7AA92"); note.Margin = new Thickness(0, 4, 0, 0); copy.Children.Add(note);
         Grid.SetColumn(copy, 2); grid.Children.Add(copy);
-        var border = new Border
+        return new Border
         {
             Background = Brush("#211A10"), BorderBrush = Brush("#4B3A20"), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(3), Padding = new Thickness(15, 13, 15, 13), Margin = new Thickness(0, 0, 0, 10),
             Child = grid,
         };
-        return border;
     }
 
     /// <summary>
@@ -298,8 +296,8 @@ internal sealed class ProgramAccountWindow : Window
         var daily = ready ? snapshot?.Rewards.Daily : null;
         bool firstEarned = connected && snapshot?.Rewards.First.Credited == true;
         bool dailyEarned = daily?.Credited == true;
-        RewardStyle(first, T("První propojení a použití", "First connection and use"), firstEarned);
-        RewardStyle(this.daily, T("Každý den navíc", "Extra rewards every day"), dailyEarned);
+        RewardStyle(firstCard, T("První propojení a použití", "First connection and use"), firstEarned);
+        RewardStyle(dailyCard, T("Každý den navíc", "Extra rewards every day"), dailyEarned);
         firstXp.Text = "+75 XP";
         dailyXp.Text = daily is { Credited: true } ? daily.Xp > 0 ? $"+{daily.Xp} XP" : "0 XP" : T("Až 5 XP", "Up to 5 XP");
         firstNote.Text = T("Jednou na účet, i při více počítačích", "Once per account, even across multiple PCs");

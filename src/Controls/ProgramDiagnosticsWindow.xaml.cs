@@ -37,14 +37,14 @@ public partial class ProgramDiagnosticsWindow : Window
         this.openBrowser = openBrowser ?? StartBrowser;
         Title = Heading.Text = Loc.Translate(startWithNew ? "SupportNewTicket" : "SupportSendDiagnostics");
         LogDetails.IsExpanded = !startWithNew;
-        Setup.Checked += SelectionChanged;
-        Setup.Unchecked += SelectionChanged;
-        Account.Checked += SelectionChanged;
-        Account.Unchecked += SelectionChanged;
-        TicketList.SelectionChanged += SelectionChanged;
-        Category.SelectionChanged += SelectionChanged;
-        Subject.TextChanged += SelectionChanged;
-        Description.TextChanged += SelectionChanged;
+        Setup.Checked += InputChanged;
+        Setup.Unchecked += InputChanged;
+        Account.Checked += InputChanged;
+        Account.Unchecked += InputChanged;
+        TicketList.SelectionChanged += InputChanged;
+        Category.SelectionChanged += InputChanged;
+        Subject.TextChanged += InputChanged;
+        Description.TextChanged += InputChanged;
         Loaded += Initialise;
         // Cancelling here ends any polling loop, load or send still awaiting on the token.
         Closed += (_, _) => { lifetime.Cancel(); lifetime.Dispose(); };
@@ -104,7 +104,7 @@ public partial class ProgramDiagnosticsWindow : Window
         }
     }
 
-    private void SelectionChanged(object sender, RoutedEventArgs e) => Render();
+    private void InputChanged(object sender, RoutedEventArgs e) => Render();
 
     private void Render()
     {
@@ -178,8 +178,7 @@ public partial class ProgramDiagnosticsWindow : Window
             ProgramAccountService.SupportBrowserAddress(pairing, Czech);
             OpenVerification(pairing);
             Render();
-            // The server values are clamped, for example ExpiresIn 0 gives 1 second and 3600 gives
-            // 1800. An Interval of 2 is raised to 5 seconds, and 60 is lowered to 15.
+            // The server values are clamped.
             var deadline = DateTimeOffset.UtcNow.AddSeconds(Math.Clamp(pairing.ExpiresIn, 1, 1800));
             var interval = TimeSpan.FromSeconds(Math.Clamp(pairing.Interval, 5, 15));
             while (DateTimeOffset.UtcNow < deadline)

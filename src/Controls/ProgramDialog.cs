@@ -84,8 +84,7 @@ public partial class ProgramDialog
         // MinWidth of 440.
         MaxWidth = Math.Max(MinWidth, SystemParameters.WorkArea.Width - 40);
         // The body height is capped at 430. The 210 px reserve leaves room for the header and
-        // footer, and the height never drops below 120. For example, a work area 600 px high gives
-        // min(430, 390) = 390.
+        // footer, and the height never drops below 120.
         BodyScroll.MaxHeight = Math.Max(120, Math.Min(430, SystemParameters.WorkArea.Height - 210));
         ContentRendered += (_, _) => PrimaryButton.Focus();
     }
@@ -165,11 +164,11 @@ public partial class ProgramDialog
             // The header at row 0 stays where it is.
             foreach (UIElement child in content.Children)
                 if (Grid.GetRow(child) >= 1) Grid.SetRow(child, Grid.GetRow(child) + 1);
-            var fixedRack = new Border { Padding = new(22, 12, 22, 0), Child = pinnedBody };
-            Grid.SetRow(fixedRack, 1);
+            var pinnedFrame = new Border { Padding = new(22, 12, 22, 0), Child = pinnedBody };
+            Grid.SetRow(pinnedFrame, 1);
             // The pinned Border is inserted after the row shift. If it were added first, the loop
             // would move it to row 2.
-            content.Children.Insert(1, fixedRack);
+            content.Children.Insert(1, pinnedFrame);
             ((Border)actions.Parent).Padding = new(22, 8, 22, 8);
         }
         // Initial focus goes to the first focusable element of the pinned body when there is one,
@@ -233,12 +232,12 @@ public partial class ProgramDialog
         {
             // Every add-on must have an entry in reviews keyed by Definition.Id. A missing key
             // throws KeyNotFoundException.
-            var state = reviews[addon.Definition.Id];
+            var review = reviews[addon.Definition.Id];
             // Items the install refuses to replace are shown as skipped in amber. While any are
             // present, the table shows 5 rows instead of 6 to leave room for their warning lines.
-            bool selectable = AddonPackageInstallService.IsBlocked(state);
-            hasBlockingItem |= selectable;
-            string tone = selectable ? Amber : state.State switch
+            bool blocked = AddonPackageInstallService.IsBlocked(review);
+            hasBlockingItem |= blocked;
+            string tone = blocked ? Amber : review.State switch
             {
                 AddonState.Installed => Green,
                 AddonState.UpdateAvailable => Red,
@@ -246,23 +245,23 @@ public partial class ProgramDialog
                 _ => Amber
             };
             entries.Add(new Row(addon.Name, addon.Version, addon.AvailableEdition,
-                selectable ? Localization.Loc.Translate("DialogWillSkip") : state.Status, tone));
-            string? detail = state.Detail;
+                blocked ? Localization.Loc.Translate("DialogWillSkip") : review.Status, tone));
+            string? detail = review.Detail;
             // Counts of changed, missing and added files are listed only when the review gave no
             // detail, folders exist and the add-on is not Installed.
-            if (detail == null && state.HasFolders && state.State != AddonState.Installed)
+            if (detail == null && review.HasFolders && review.State != AddonState.Installed)
                 detail = Localization.Loc.FormatText("AddonDifferences",
-                    state.ChangedFiles, state.MissingFiles, state.AddedFiles);
-            if (state.HasFolders && !state.Managed)
+                    review.ChangedFiles, review.MissingFiles, review.AddedFiles);
+            if (review.HasFolders && !review.Managed)
                 detail = (detail == null ? "" : detail + "\n")
                          + Localization.Loc.Translate("AddonOriginalBackup");
-            if (state.State == AddonState.SimilarAddonInstalled)
+            if (review.State == AddonState.SimilarAddonInstalled)
                 detail = (detail == null ? "" : detail + "\n")
                          + Localization.Loc.Translate("AddonSimilarDetail");
             // Skipped items get a visible warning line in the main body. Other details are tucked
             // into the collapsed backup section.
-            if (selectable)
-                content.Children.Add(Line(addon.Name + " — " + (detail ?? state.Status), Amber));
+            if (blocked)
+                content.Children.Add(Line(addon.Name + " — " + (detail ?? review.Status), Amber));
             else if (!string.IsNullOrEmpty(detail))
             {
                 detailItems.Children.Add(Text(addon.Name, 13, tone, true));
@@ -321,13 +320,13 @@ public partial class ProgramDialog
             foreach (var problem in problems)
             {
                 string badge = problem.Outcome == AddonOutcome.Failed ? Red : Amber;
-                string label = problem.Outcome switch
+                string key = problem.Outcome switch
                 {
                     AddonOutcome.Skipped => "DialogSkipped",
                     AddonOutcome.Unavailable => "DialogUnavailable",
                     _ => "DialogFailed"
                 };
-                string statusText = Localization.Loc.Translate(label);
+                string statusText = Localization.Loc.Translate(key);
                 var heading = Text(problem.Name + " — " + statusText, 13, badge, true);
                 heading.Margin = new Thickness(0, 9, 0, 0);
                 details.Children.Add(heading);
@@ -524,8 +523,8 @@ public partial class ProgramDialog
         bool result = false)
     {
         var rows = new StackPanel();
-        var grid = new StackPanel { Margin = new Thickness(0, 9, 0, 0) };
-        grid.Children.Add(BuildRow(null, 0, result));
+        var table = new StackPanel { Margin = new Thickness(0, 9, 0, 0) };
+        table.Children.Add(BuildRow(null, 0, result));
         for (int i = 0; i < entries.Length; i++)
             rows.Children.Add(BuildRow(entries[i], i, result));
         var scroller = new ScrollViewer
@@ -537,8 +536,8 @@ public partial class ProgramDialog
             Padding = new Thickness(0, 0, 3, 0)
         };
         scroller.Resources[typeof(ScrollBar)] = dialog.FindResource("AddonScrollBar");
-        grid.Children.Add(scroller);
-        return grid;
+        table.Children.Add(scroller);
+        return table;
     }
 
     private static Grid BuildRow(Row? row, int index, bool result)

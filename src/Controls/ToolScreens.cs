@@ -182,8 +182,7 @@ internal sealed class GameFileCheckScreen
             // newer run has started; only reports from the current token source may move the bar
             // or counter.
             if (cancellation != stop) return;
-            // A zero total would divide by zero, so it shows 0%; otherwise, for example, 250 of
-            // 1000 files gives 25.
+            // A zero total would divide by zero, so it shows 0%.
             progress.Value = value.FilesTotal == 0
                 ? 0 : 100.0 * value.FilesDone / value.FilesTotal;
             StatusPanel.Show(activeState, "", Loc.FormatText("FilesCountRatio", value.FilesDone,
@@ -297,7 +296,7 @@ internal static class AddonHistoryScreen
             DockPanel line = new();
             // Packages without a legacy revision are labelled with the localised pre-DL text
             // instead of a DL number.
-            string state = item.LegacyRevision is {} revision
+            string edition = item.LegacyRevision is {} revision
                 ? "DL" + revision : Loc.Translate("AddonPreDL");
             // Dates use a fixed pattern and culture for each of the two languages instead of the
             // machine's culture, so month names follow the app language.
@@ -309,7 +308,7 @@ internal static class AddonHistoryScreen
             date.Margin = new Thickness(10, 2, 0, 0);
             DockPanel.SetDock(date, Dock.Right);
             line.Children.Add(date);
-            TextBlock title = ToolScreenStyle.Text(item.AddonVersion + " · " + state, 15);
+            TextBlock title = ToolScreenStyle.Text(item.AddonVersion + " · " + edition, 15);
             title.FontWeight = FontWeights.SemiBold;
             if (item == history[^1]) title.Foreground = ToolScreenStyle.Brush("#9CC55E");
             line.Children.Add(title); row.Children.Add(line);

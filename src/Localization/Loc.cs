@@ -50,8 +50,7 @@ public sealed class Loc : INotifyPropertyChanged
     public static string Number(long value) => value.ToString("N0", Culture);
     public static string Decimal(double value) => value.ToString("0.0", Culture);
     /// <summary>
-    /// Sizes below 1 KB print as bytes, KB uses integer division, and MB/GB show one decimal; for
-    /// example, 1536 bytes gives "1 KB" and 1572864 gives "1.5 MB" in English or "1,5 MB" in Czech.
+    /// Sizes below 1 KB print as bytes, KB uses integer division, and MB/GB show one decimal.
     /// </summary>
     public static string Size(long bytes) => bytes >= 1024L * 1024 * 1024 ? Decimal(bytes / 1024.0 / 1024 / 1024) + " GB" : bytes >= 1024 * 1024 ? Decimal(bytes / 1024.0 / 1024) + " MB" : bytes >= 1024 ? (bytes / 1024).ToString("0", Culture) + " KB" : bytes.ToString(Culture) + " B";
 }

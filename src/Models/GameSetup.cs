@@ -34,8 +34,7 @@ internal static class GameSetupPlan
 
     public const long UpdateBytes = 2_895_387_536;
     /// <summary>
-    /// Sum of DiscBytes and UpdateBytes: 8,279,148,544 + 2,895,387,536 = 11,174,536,080, so update
-    /// it whenever either changes.
+    /// Sum of DiscBytes and UpdateBytes, so update it whenever either changes.
     /// </summary>
     public const long DownloadBytes = 11_174_536_080;
 
