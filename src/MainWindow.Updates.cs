@@ -53,7 +53,7 @@ public partial class MainWindow
             _updateReady = check.Staged is not null;
             _updateError = null;
 
-            if (_updateReady) TryApplyStagedUpdate();
+            if (_updateReady) RecheckStagedUpdate();
 
             // A manual check gets a notice unless an update is available or ready, since those
             // states already show in the panel.
@@ -89,10 +89,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Installs nothing: rechecks that this program can replace itself, so a staged update shows
-    /// as ready, or as available with the problem.
+    /// Rechecks that this program can replace itself, so a staged update shows as ready, or as
+    /// available with the problem.
     /// </summary>
-    private void TryApplyStagedUpdate()
+    private void RecheckStagedUpdate()
     {
         _replaceProblem = ProgramUpdateService.ReplaceProblem(Environment.ProcessPath, ProgramUpdateService.IsSingleFile);
         _updateReady = _replaceProblem is null;
