@@ -71,7 +71,7 @@ internal sealed class IsoImage
             int length = directory[offset];
             if (length == 0)
             {
-                // Records never cross a directory, so a zero length byte means padding up to the next
+                // Records never cross a sector, so a zero length byte means padding up to the next
                 // 2048 boundary.
                 offset = offset / SectorSize * SectorSize + SectorSize;
                 continue;
