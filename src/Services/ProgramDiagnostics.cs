@@ -8,7 +8,7 @@ internal sealed record DiagnosticSection(string Label, string Body);
 
 internal static class ProgramDiagnostics
 {
-    private const int ReadBytes = 512 * 1024;
+    internal const int ReadBytes = 512 * 1024;
 
     internal const int SendBytes = 64 * 1024;
     internal const string SetupLabel = "Setup";

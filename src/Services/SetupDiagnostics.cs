@@ -10,8 +10,11 @@ namespace CalreTra.App.Services;
 /// </summary>
 internal static class SetupDiagnostics
 {
-    /// <summary>The size the log may reach before it is moved to setup.previous.log.</summary>
-    private const int MaxBytes = 512 * 1024;
+    /// <summary>
+    /// The size the log may reach before it is moved to setup.previous.log: as much as the
+    /// diagnostics window reads.
+    /// </summary>
+    private const int MaxBytes = ProgramDiagnostics.ReadBytes;
     private static readonly object Gate = new();
     private static readonly JsonSerializerOptions Json = new()
     {
