@@ -55,9 +55,6 @@ public partial class ProgramDiagnosticsWindow : Window
         try
         {
             sections = await ProgramDiagnostics.ReadAsync(lifetime.Token);
-            // Only the "Setup" section follows the Setup box, and every other section follows the
-            // Account box. Render applies the same rule.
-            Preview.Text = ProgramDiagnostics.Format(sections.Where(section => section.Label == "Setup" ? Setup.IsChecked == true : Account.IsChecked == true));
             SetIdentity();
             if (account is not null || guest is not null) await ReloadWorkspace();
             else Render();
