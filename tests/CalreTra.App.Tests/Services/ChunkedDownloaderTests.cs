@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using CalreTra.App.Services;
 using Xunit;
@@ -22,16 +21,7 @@ public sealed class ChunkedDownloaderTests
         data.AsSpan(0, chunk).CopyTo(part);
         File.WriteAllBytes(path + ".part", part);
         File.WriteAllBytes(path + ".chunks", [1, 0]);
-        var handler = new AnsweringHandler(request =>
-        {
-            var range = request.Headers.Range!.Ranges.Single();
-            var response = new HttpResponseMessage(HttpStatusCode.PartialContent)
-            {
-                Content = new ByteArrayContent(data, (int)range.From!.Value, (int)(range.To!.Value - range.From.Value + 1))
-            };
-            response.Content.Headers.ContentRange = new ContentRangeHeaderValue(range.From.Value, range.To.Value, data.Length);
-            return response;
-        });
+        var handler = new AnsweringHandler(request => AnsweringHandler.Range(request, data));
         long reported = 0;
         var item = new ChunkedDownloader.Item(new Uri("https://downloads.test/patch.exe"), path, data.Length,
             Convert.ToHexString(SHA256.HashData(data)), bytes => Interlocked.Add(ref reported, bytes));

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using CalreTra.App.ClientBuild;
@@ -24,14 +22,7 @@ public sealed class GameSetupServiceTests
                 SetupFiles.Pack(SetupFiles.Difference(SetupFiles.DiscPacked, readme)))));
         var served = new Dictionary<string, byte[]> { ["test.iso"] = File.ReadAllBytes(SetupFiles.Disc), ["test-patch.exe"] = File.ReadAllBytes(patch) };
         var handler = new AnsweringHandler(request =>
-        {
-            var body = served[Path.GetFileName(request.RequestUri!.LocalPath)];
-            var range = request.Headers.Range!.Ranges.Single();
-            long from = range.From!.Value, to = range.To!.Value;
-            var response = new HttpResponseMessage(HttpStatusCode.PartialContent) { Content = new ByteArrayContent(body, (int)from, (int)(to - from + 1)) };
-            response.Content.Headers.ContentRange = new ContentRangeHeaderValue(from, to, body.Length);
-            return response;
-        });
+            AnsweringHandler.Range(request, served[Path.GetFileName(request.RequestUri!.LocalPath)]));
         // The reference: the archive holding what the build must, packed otherwise (stored plain) so that its
         // fingerprint decides, and the disc's loose file.
         var expected = Path.Combine(temp.Path, "expected");
