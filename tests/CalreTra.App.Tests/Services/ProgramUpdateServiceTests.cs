@@ -1,6 +1,4 @@
 using System.Net;
-using System.Reflection;
-using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -139,16 +137,7 @@ public sealed class ProgramUpdateServiceTests
         "{\"feed\":" + feed + ",\"signature\":\"" + Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(feed), HashAlgorithmName.SHA256)) + "\"}";
 
     /// <summary>A small file whose file version reads as the given one, standing in for the new program.</summary>
-    private static byte[] Program(Version version)
-    {
-        var assembly = new PersistedAssemblyBuilder(new AssemblyName("CalreTra"), typeof(object).Assembly);
-        assembly.SetCustomAttribute(new CustomAttributeBuilder(
-            typeof(AssemblyFileVersionAttribute).GetConstructor([typeof(string)])!, [version.ToString(3)]));
-        assembly.DefineDynamicModule("CalreTra");
-        using var stream = new MemoryStream();
-        assembly.Save(stream);
-        return stream.ToArray();
-    }
+    private static byte[] Program(Version version) => FakeClient.Assembly("CalreTra", version.ToString(3));
 
     private static string Hash(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
 
